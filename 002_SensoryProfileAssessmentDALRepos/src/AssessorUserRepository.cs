@@ -1,0 +1,323 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using SensoryProfileAssessment.DAL.Infrastructure;
+using SensoryProfileAssessment.Model.Entities;
+using SensoryProfileAssessment.Model.Enums;
+
+namespace SensoryProfileAssessment.DAL.Repositories
+{
+    public class AssessorUserRepository
+    {
+        /// <summary>
+        /// When includeAllOrgs is true, orgId is ignored and every account is returned. Results are
+        /// ordered newest id first. An empty list means no matches.
+        /// </summary>
+        public List<AssessorUser> GetByOrg(long orgId, bool includeAllOrgs = false)
+        {
+            DataTable dt = SqlDbHelper.ExecuteDataTable(
+                @"SELECT u.UserId, u.OrgId, o.OrgName, u.RealName, u.Mobile, u.PasswordHash, u.PasswordSalt, u.RoleCode, u.Status,
+                             u.CanCreateEval, u.CanEditEval, u.CanDeleteEval, u.CanViewResult, u.CanExportReport, u.CanCreateParentLink,
+                             u.EvalTotalCount, u.FailedLoginCount, u.LockedUntil, u.CreatedAt, u.UpdatedAt
+                         FROM dbo.AssessorUser u
+                         LEFT JOIN dbo.Organization o ON o.OrgId = u.OrgId
+                         WHERE (@IncludeAllOrgs = 1 OR u.OrgId = @OrgId)
+                         ORDER BY u.UserId DESC",
+                new[]
+                {
+                    new SqlParameter("@OrgId", orgId),
+                    new SqlParameter("@IncludeAllOrgs", includeAllOrgs)
+                });
+
+            var result = new List<AssessorUser>();
+            foreach (DataRow row in dt.Rows)
+            {
+                result.Add(MapUser(row));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Returns null when the id does not exist.
+        /// </summary>
+        public AssessorUser GetById(long userId)
+        {
+            DataTable dt = SqlDbHelper.ExecuteDataTable(
+                @"SELECT u.UserId, u.OrgId, o.OrgName, u.RealName, u.Mobile, u.PasswordHash, u.PasswordSalt, u.RoleCode, u.Status,
+                             u.CanCreateEval, u.CanEditEval, u.CanDeleteEval, u.CanViewResult, u.CanExportReport, u.CanCreateParentLink,
+                             u.EvalTotalCount, u.FailedLoginCount, u.LockedUntil, u.CreatedAt, u.UpdatedAt
+                         FROM dbo.AssessorUser u
+                         LEFT JOIN dbo.Organization o ON o.OrgId = u.OrgId
+                         WHERE u.UserId = @UserId",
+                new[] { new SqlParameter("@UserId", userId) });
+
+            if (dt.Rows.Count == 0)
+            {
+                return null;
+            }
+
+            return MapUser(dt.Rows[0]);
+        }
+
+        public AssessorUser GetByIdForLogin(long userId)
+        {
+            return GetById(userId);
+        }
+
+        /// <summary>
+        /// Returns null when no account has this number. If several rows match, only the first row
+        /// returned is mapped.
+        /// </summary>
+        public AssessorUser GetByMobile(string mobile)
+        {
+            DataTable dt = SqlDbHelper.ExecuteDataTable(
+                @"SELECT u.UserId, u.OrgId, o.OrgName, u.RealName, u.Mobile, u.PasswordHash, u.PasswordSalt, u.RoleCode, u.Status,
+                             u.CanCreateEval, u.CanEditEval, u.CanDeleteEval, u.CanViewResult, u.CanExportReport, u.CanCreateParentLink,
+                             u.EvalTotalCount, u.FailedLoginCount, u.LockedUntil, u.CreatedAt, u.UpdatedAt
+                         FROM dbo.AssessorUser u
+                         LEFT JOIN dbo.Organization o ON o.OrgId = u.OrgId
+                         WHERE u.Mobile = @Mobile",
+                new[] { new SqlParameter("@Mobile", mobile) });
+
+            if (dt.Rows.Count == 0)
+            {
+                return null;
+            }
+
+            return MapUser(dt.Rows[0]);
+        }
+
+        /// <summary>
+        /// Pass excludeUserId as the account's own id when editing, so its current number is not
+        /// counted as a clash. Zero means no row is excluded. Because of that, an account whose id
+        /// is 0 can never be excluded.
+        /// </summary>
+        public bool ExistsMobile(string mobile, long excludeUserId = 0)
+        {
+            object scalar = SqlDbHelper.ExecuteScalar(
+                @"SELECT COUNT(1)
+                                 FROM dbo.AssessorUser
+                                 WHERE Mobile = @Mobile
+                                   AND (@ExcludeUserId = 0 OR UserId <> @ExcludeUserId)",
+                new[]
+                {
+                    new SqlParameter("@Mobile", mobile),
+                    new SqlParameter("@ExcludeUserId", excludeUserId)
+                });
+
+            return Convert.ToInt32(scalar) > 0;
+        }
+
+        /// <summary>
+        /// New accounts start with EvalTotalCount 0 and CreatedAt set to the server time.
+        /// SCOPE_IDENTITY in the same batch returns the id generated by this insert.
+        /// </summary>
+        public long Insert(AssessorUser entity)
+        {
+            string sql = @"INSERT INTO dbo.AssessorUser
+                                 (OrgId, RealName, Mobile, PasswordHash, PasswordSalt, RoleCode, Status,
+                                  CanCreateEval, CanEditEval, CanDeleteEval, CanViewResult, CanExportReport, CanCreateParentLink,
+                                  EvalTotalCount, CreatedAt)
+                                 VALUES
+                                 (@OrgId, @RealName, @Mobile, @PasswordHash, @PasswordSalt, @RoleCode, @Status,
+                                  @CanCreateEval, @CanEditEval, @CanDeleteEval, @CanViewResult, @CanExportReport, @CanCreateParentLink,
+                                  0, GETDATE());
+                                 SELECT CAST(SCOPE_IDENTITY() AS BIGINT);";
+
+            object scalar = SqlDbHelper.ExecuteScalar(
+                sql,
+                new[]
+                {
+                new SqlParameter("@OrgId", entity.OrgId),
+                new SqlParameter("@RealName", entity.RealName),
+                new SqlParameter("@Mobile", entity.Mobile),
+                new SqlParameter("@PasswordHash", entity.PasswordHash),
+                new SqlParameter("@PasswordSalt", (object)entity.PasswordSalt ?? DBNull.Value),
+                new SqlParameter("@RoleCode", entity.RoleCode.ToString().ToUpperInvariant()),
+                new SqlParameter("@Status", (byte)entity.Status),
+                new SqlParameter("@CanCreateEval", entity.CanCreateEval),
+                new SqlParameter("@CanEditEval", entity.CanEditEval),
+                new SqlParameter("@CanDeleteEval", entity.CanDeleteEval),
+                new SqlParameter("@CanViewResult", entity.CanViewResult),
+                new SqlParameter("@CanExportReport", entity.CanExportReport),
+                new SqlParameter("@CanCreateParentLink", entity.CanCreateParentLink)
+                });
+
+            return Convert.ToInt64(scalar);
+        }
+
+        /// <summary>
+        /// Writes profile, role, status and permission fields only. The password, salt, failure
+        /// counter, lock and evaluation total are left as they are. The password changes through
+        /// UpdatePassword. Returns the number of rows changed, 0 when the id does not exist.
+        /// </summary>
+        public int Update(AssessorUser entity)
+        {
+            return SqlDbHelper.ExecuteNonQuery(
+                @"UPDATE dbo.AssessorUser
+                                 SET OrgId = @OrgId,
+                                     RealName = @RealName,
+                                     Mobile = @Mobile,
+                                     Status = @Status,
+                                     RoleCode = @RoleCode,
+                                     CanCreateEval = @CanCreateEval,
+                                     CanEditEval = @CanEditEval,
+                                     CanDeleteEval = @CanDeleteEval,
+                                     CanViewResult = @CanViewResult,
+                                     CanExportReport = @CanExportReport,
+                                     CanCreateParentLink = @CanCreateParentLink,
+                                     UpdatedAt = GETDATE()
+                                 WHERE UserId = @UserId",
+                new[]
+                {
+                new SqlParameter("@UserId", entity.UserId),
+                new SqlParameter("@OrgId", entity.OrgId),
+                new SqlParameter("@RealName", entity.RealName),
+                new SqlParameter("@Mobile", entity.Mobile),
+                new SqlParameter("@RoleCode", entity.RoleCode.ToString().ToUpperInvariant()),
+                new SqlParameter("@Status", (byte)entity.Status),
+                new SqlParameter("@CanCreateEval", entity.CanCreateEval),
+                new SqlParameter("@CanEditEval", entity.CanEditEval),
+                new SqlParameter("@CanDeleteEval", entity.CanDeleteEval),
+                new SqlParameter("@CanViewResult", entity.CanViewResult),
+                new SqlParameter("@CanExportReport", entity.CanExportReport),
+                new SqlParameter("@CanCreateParentLink", entity.CanCreateParentLink)
+                });
+        }
+
+        /// <summary>
+        /// Returns the number of rows removed, 0 when the id does not exist.
+        /// </summary>
+        public int Delete(long userId)
+        {
+            return SqlDbHelper.ExecuteNonQuery(
+                "DELETE FROM dbo.AssessorUser WHERE UserId = @UserId",
+                new[] { new SqlParameter("@UserId", userId) });
+        }
+
+        /// <summary>
+        /// Returns the number of rows changed. A null salt is stored as NULL.
+        /// </summary>
+        public int UpdatePassword(long userId, string passwordHash, string passwordSalt)
+        {
+            return SqlDbHelper.ExecuteNonQuery(
+                @"UPDATE dbo.AssessorUser
+                                 SET PasswordHash = @PasswordHash,
+                                     PasswordSalt = @PasswordSalt,
+                                     UpdatedAt = GETDATE()
+                                 WHERE UserId = @UserId",
+                new[]
+                {
+                    new SqlParameter("@UserId", userId),
+                    new SqlParameter("@PasswordHash", passwordHash),
+                    new SqlParameter("@PasswordSalt", (object)passwordSalt ?? DBNull.Value)
+                });
+        }
+
+        /// <summary>
+        /// Adds one failed sign-in and, once the new count reaches maxAttempts, sets LockedUntil to
+        /// now plus lockMinutes. Inside an UPDATE, SQL Server reads FailedLoginCount in the CASE as
+        /// its value before the increment, hence the "+ 1". With the defaults, a count of 4 becomes
+        /// 5, which meets 5, so the account locks for 30 minutes. Every later failure sets a fresh
+        /// 30 minutes from that moment. Below the threshold, LockedUntil keeps whatever it held.
+        /// </summary>
+        public void IncrementFailedLogin(long userId, int maxAttempts = 5, int lockMinutes = 30)
+        {
+            SqlDbHelper.ExecuteNonQuery(@"
+                UPDATE dbo.AssessorUser
+                SET FailedLoginCount = FailedLoginCount + 1,
+                    LockedUntil = CASE WHEN FailedLoginCount + 1 >= @MaxAttempts
+                                       THEN DATEADD(MINUTE, @LockMinutes, GETDATE())
+                                       ELSE LockedUntil END,
+                    UpdatedAt = GETDATE()
+                WHERE UserId = @UserId",
+                new[]
+                {
+                    new SqlParameter("@UserId", userId),
+                    new SqlParameter("@MaxAttempts", maxAttempts),
+                    new SqlParameter("@LockMinutes", lockMinutes)
+                });
+        }
+
+        /// <summary>
+        /// Clears both the counter and the lock together. Clearing only one would leave a user
+        /// locked with a zero count, or one failure away from locking again.
+        /// </summary>
+        public void ResetFailedLogin(long userId)
+        {
+            SqlDbHelper.ExecuteNonQuery(@"
+                UPDATE dbo.AssessorUser
+                SET FailedLoginCount = 0,
+                    LockedUntil = NULL,
+                    UpdatedAt = GETDATE()
+                WHERE UserId = @UserId",
+                new[] { new SqlParameter("@UserId", userId) });
+        }
+
+        /// <summary>
+        /// Unlocking is the same operation as a reset after a good sign-in, so both share one
+        /// statement.
+        /// </summary>
+        public void Unlock(long userId)
+        {
+            ResetFailedLogin(userId);
+        }
+
+        /// <summary>
+        /// OrgName is null when the row has no OrgName column or no matching organisation (the LEFT
+        /// JOIN). CanCreateParentLink reads as false when its column is missing or NULL. A NULL
+        /// PasswordSalt, LockedUntil or UpdatedAt maps to null. The other columns must be present
+        /// and non-null, or the conversions throw.
+        /// </summary>
+        private static AssessorUser MapUser(DataRow row)
+        {
+            return new AssessorUser
+            {
+                UserId = Convert.ToInt64(row["UserId"]),
+                OrgId = Convert.ToInt64(row["OrgId"]),
+                OrgName = row.Table.Columns.Contains("OrgName") && row["OrgName"] != DBNull.Value ? row["OrgName"].ToString() : null,
+                RealName = row["RealName"].ToString(),
+                Mobile = row["Mobile"].ToString(),
+                PasswordHash = row["PasswordHash"].ToString(),
+                PasswordSalt = row["PasswordSalt"] == DBNull.Value ? null : row["PasswordSalt"].ToString(),
+                RoleCode = ParseRole(row["RoleCode"].ToString()),
+                Status = (RecordStatus)Convert.ToByte(row["Status"]),
+                CanCreateEval = Convert.ToBoolean(row["CanCreateEval"]),
+                CanEditEval = Convert.ToBoolean(row["CanEditEval"]),
+                CanDeleteEval = Convert.ToBoolean(row["CanDeleteEval"]),
+                CanViewResult = Convert.ToBoolean(row["CanViewResult"]),
+                CanExportReport = Convert.ToBoolean(row["CanExportReport"]),
+                CanCreateParentLink = row.Table.Columns.Contains("CanCreateParentLink") && row["CanCreateParentLink"] != DBNull.Value && Convert.ToBoolean(row["CanCreateParentLink"]),
+                EvalTotalCount = Convert.ToInt32(row["EvalTotalCount"]),
+                FailedLoginCount = Convert.ToInt32(row["FailedLoginCount"]),
+                LockedUntil = row["LockedUntil"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(row["LockedUntil"]),
+                CreatedAt = Convert.ToDateTime(row["CreatedAt"]),
+                UpdatedAt = row["UpdatedAt"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(row["UpdatedAt"])
+            };
+        }
+
+        /// <summary>
+        /// Reads the stored code without regard to case or surrounding spaces, with or without an
+        /// underscore. Insert and Update write the enum name in upper case, for example SuperAdmin
+        /// becomes "SUPERADMIN", and that spelling matches here.
+        /// </summary>
+        private static UserRole ParseRole(string roleCode)
+        {
+            string normalized = (roleCode ?? string.Empty).Trim().ToUpperInvariant();
+            switch (normalized)
+            {
+                case "SUPERADMIN":
+                case "SUPER_ADMIN":
+                    return UserRole.SuperAdmin;
+                case "ORGADMIN":
+                case "ORG_ADMIN":
+                    return UserRole.OrgAdmin;
+                // Any unrecognised, empty or null code maps to the Evaluator role rather than
+                // throwing.
+                default:
+                    return UserRole.Evaluator;
+            }
+        }
+    }
+}
