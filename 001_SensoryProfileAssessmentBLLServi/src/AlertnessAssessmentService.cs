@@ -1,4 +1,5 @@
 using PdfSharp.Drawing;
+using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
 using SensoryProfileAssessment.DAL.Repositories;
@@ -308,7 +309,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 return OperationResult.Fail("评估记录不存在。");
             }
 
-            if (eval.EvalType != Model.Enums.EvalType.Alertness)
+            if (eval.EvalType != Model.Enums.EvalType.AlertnessAssessment)
             {
                 return OperationResult.Fail("当前评估不是警醒度评估。");
             }
@@ -344,7 +345,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 return OperationResult.Fail("评估记录不存在。");
             }
 
-            if (eval.EvalType != Model.Enums.EvalType.Alertness)
+            if (eval.EvalType != Model.Enums.EvalType.AlertnessAssessment)
             {
                 return OperationResult.Fail("当前评估不是警醒度评估。");
             }

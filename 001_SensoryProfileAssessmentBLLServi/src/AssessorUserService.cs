@@ -39,7 +39,7 @@ namespace SensoryProfileAssessment.BLL.Services
             if (currentUser != null && currentUser.IsOrgAdmin)
             {
                 entity.OrgId = currentUser.OrgId;
-                entity.RoleCode = UserRole.OrgEvaluator;
+                entity.RoleCode = UserRole.Assessor;
             }
 
             // A null entity never gets this far, because CanManage already rejects it.
@@ -62,8 +62,8 @@ namespace SensoryProfileAssessment.BLL.Services
 
             entity.Mobile = entity.Mobile.Trim();
             entity.RealName = entity.RealName.Trim();
-            // An unspecified status defaults to Active.
-            entity.Status = entity.Status == RecordStatus.Unknown ? RecordStatus.Active : entity.Status;
+            // An unspecified status (0, the enum default Disabled) defaults to Enabled.
+            entity.Status = entity.Status == RecordStatus.Disabled ? RecordStatus.Enabled : entity.Status;
             // Each password gets a fresh salt stored alongside its hash; Login rehashes with this
             // salt to compare.
             var salt = PasswordHasher.GenerateSalt();
@@ -83,7 +83,7 @@ namespace SensoryProfileAssessment.BLL.Services
             if (currentUser != null && currentUser.IsOrgAdmin)
             {
                 entity.OrgId = currentUser.OrgId;
-                entity.RoleCode = UserRole.OrgEvaluator;
+                entity.RoleCode = UserRole.Assessor;
             }
 
             if (entity == null || entity.UserId <= 0)
@@ -171,7 +171,7 @@ namespace SensoryProfileAssessment.BLL.Services
 
             return currentUser.IsOrgAdmin
                 && target.OrgId == currentUser.OrgId
-                && target.RoleCode == UserRole.OrgEvaluator;
+                && target.RoleCode == UserRole.Assessor;
         }
     }
 }

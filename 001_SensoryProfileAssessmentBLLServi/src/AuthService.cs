@@ -39,14 +39,14 @@ namespace SensoryProfileAssessment.BLL.Services
 
             // Lock, disabled account and disabled organization are all checked before the
             // password, so none of these failures counts as a wrong attempt.
-            if (user.Status != Model.Enums.RecordStatus.Active)
+            if (user.Status != Model.Enums.RecordStatus.Enabled)
             {
                 WriteLoginLog(user.UserId, user.OrgId, "FAIL", "账号禁用");
                 return OperationResult<CurrentUserContext>.Fail("账号已禁用，请联系管理员。");
             }
 
             var organization = _orgRepository.GetById(user.OrgId);
-            if (organization == null || organization.Status != Model.Enums.RecordStatus.Active)
+            if (organization == null || organization.Status != Model.Enums.RecordStatus.Enabled)
             {
                 WriteLoginLog(user.UserId, user.OrgId, "FAIL", "机构禁用");
                 return OperationResult<CurrentUserContext>.Fail("所属机构已禁用，请联系平台管理员。");

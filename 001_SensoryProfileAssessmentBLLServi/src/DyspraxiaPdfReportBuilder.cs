@@ -1,4 +1,5 @@
 using PdfSharp.Drawing;
+using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Pdf;
 using SensoryProfileAssessment.Model.Entities;
 using System;

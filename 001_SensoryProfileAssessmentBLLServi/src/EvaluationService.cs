@@ -174,12 +174,12 @@ namespace SensoryProfileAssessment.BLL.Services
 
             DateTime evalTime = entity.EvalTime == default(DateTime) ? DateTime.Now : entity.EvalTime;
             //年龄基准规则：姿势障碍评估(4)和动作运用障碍评估(5)，评估时间月算年龄月，不满36个月则提示不满足要求
-            if (entity.EvalType == EvalType.PostureDisorder || entity.EvalType == EvalType.MotorPlanDisorder)
+            if (entity.EvalType == EvalType.PostureDisorderAssessment || entity.EvalType == EvalType.PraxisDisorderAssessment)
             {
                 int ageInMonths = CalculateAgeInMonths(child.BirthDate, evalTime);
                 if (ageInMonths < 36)
                 {
-                    string evalName = entity.EvalType == EvalType.PostureDisorder ? "姿势障碍评估" : "动作运用障碍评估";
+                    string evalName = entity.EvalType == EvalType.PostureDisorderAssessment ? "姿势障碍评估" : "动作运用障碍评估";
                     return OperationResult<long>.Fail(string.Format("{0}要求儿童年龄满3周岁，当前儿童年龄约{1}岁{2}个月，不符合条件。", evalName, Math.Floor((double)ageInMonths / 12), ageInMonths % 12));
                 }
             }

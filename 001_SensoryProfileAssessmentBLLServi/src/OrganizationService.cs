@@ -76,7 +76,7 @@ namespace SensoryProfileAssessment.BLL.Services
             }
 
             entity.OrgName = entity.OrgName.Trim();
-            entity.Status = entity.Status == RecordStatus.None ? RecordStatus.Enabled : entity.Status;
+            entity.Status = entity.Status == RecordStatus.Disabled ? RecordStatus.Enabled : entity.Status;
             long id = _repository.Insert(entity);
             return OperationResult<long>.Ok(id);
         }

@@ -162,13 +162,13 @@ namespace SensoryProfileAssessment.BLL.Services
             // a new QR code.
             switch (eval.EvalType)
             {
-                case EvalType.Alertness:
+                case EvalType.AlertnessAssessment:
                     _alertnessRepository.DeleteResult(eval.EvalId);
                     break;
-                case EvalType.RegulationDisorder:
+                case EvalType.RegulationDisorderAssessment:
                     _regulationRepository.DeleteResult(eval.EvalId);
                     break;
-                case EvalType.DiscriminationDisorder:
+                case EvalType.DiscriminationDisorderAssessment:
                     _discriminationRepository.DeleteResult(eval.EvalId);
                     break;
                 default:
@@ -341,13 +341,13 @@ namespace SensoryProfileAssessment.BLL.Services
             OperationResult submitResult;
             switch (info.EvalType)
             {
-                case EvalType.Alertness:
+                case EvalType.AlertnessAssessment:
                     submitResult = SubmitAlertness(info.EvalId, answerMap);
                     break;
-                case EvalType.RegulationDisorder:
+                case EvalType.RegulationDisorderAssessment:
                     submitResult = SubmitRegulation(info.EvalId, answerMap);
                     break;
-                case EvalType.DiscriminationDisorder:
+                case EvalType.DiscriminationDisorderAssessment:
                     submitResult = SubmitDiscrimination(info.EvalId, answerMap);
                     break;
                 default:
@@ -392,11 +392,11 @@ namespace SensoryProfileAssessment.BLL.Services
 
             switch (info.EvalType)
             {
-                case EvalType.Alertness:
+                case EvalType.AlertnessAssessment:
                     return SaveDraftAlertness(info.EvalId, answerMap);
-                case EvalType.RegulationDisorder:
+                case EvalType.RegulationDisorderAssessment:
                     return SaveDraftRegulation(info.EvalId, answerMap);
-                case EvalType.DiscriminationDisorder:
+                case EvalType.DiscriminationDisorderAssessment:
                     return SaveDraftDiscrimination(info.EvalId, answerMap);
                 default:
                     return OperationResult.Fail("草稿保存失败：" + ErrorNotSupported);
@@ -407,7 +407,7 @@ namespace SensoryProfileAssessment.BLL.Services
         {
             var eval = _evaluationRepository.GetById(evalId);
             // An unknown id or a mismatched type yields an empty list, not an error.
-            if (eval == null || eval.EvalType != EvalType.Alertness)
+            if (eval == null || eval.EvalType != EvalType.AlertnessAssessment)
             {
                 return new List<AlertnessQuestion>();
             }
@@ -423,7 +423,7 @@ namespace SensoryProfileAssessment.BLL.Services
         public List<SensoryRegulationQuestion> GetRegulationQuestions(long evalId)
         {
             var eval = _evaluationRepository.GetById(evalId);
-            if (eval == null || eval.EvalType != EvalType.RegulationDisorder)
+            if (eval == null || eval.EvalType != EvalType.RegulationDisorderAssessment)
             {
                 return new List<SensoryRegulationQuestion>();
             }
@@ -436,7 +436,7 @@ namespace SensoryProfileAssessment.BLL.Services
         public List<SensoryDiscriminationQuestion> GetDiscriminationQuestions(long evalId)
         {
             var eval = _evaluationRepository.GetById(evalId);
-            if (eval == null || eval.EvalType != EvalType.DiscriminationDisorder)
+            if (eval == null || eval.EvalType != EvalType.DiscriminationDisorderAssessment)
             {
                 return new List<SensoryDiscriminationQuestion>();
             }
@@ -455,17 +455,17 @@ namespace SensoryProfileAssessment.BLL.Services
 
             switch (evalType)
             {
-                case EvalType.Alertness:
+                case EvalType.AlertnessAssessment:
                     // GroupBy and First keep one answer per question, so duplicate answer rows for
                     // a question cannot make ToDictionary throw.
                     return _alertnessRepository.GetAnswers(evalId)
                         .GroupBy(x => x.QuestionId)
                         .ToDictionary(g => g.Key, g => g.First().AnswerValue);
-                case EvalType.RegulationDisorder:
+                case EvalType.RegulationDisorderAssessment:
                     return _regulationRepository.GetAnswers(evalId)
                         .GroupBy(x => x.QuestionId)
                         .ToDictionary(g => g.Key, g => g.First().AnswerValue);
-                case EvalType.DiscriminationDisorder:
+                case EvalType.DiscriminationDisorderAssessment:
                     return _discriminationRepository.GetAnswers(evalId)
                         .GroupBy(x => x.QuestionId)
                         .ToDictionary(g => g.Key, g => g.First().AnswerValue);
@@ -615,11 +615,11 @@ namespace SensoryProfileAssessment.BLL.Services
         {
             switch (evalType)
             {
-                case EvalType.Alertness:
+                case EvalType.AlertnessAssessment:
                     return _alertnessRepository.HasResult(evalId);
-                case EvalType.RegulationDisorder:
+                case EvalType.RegulationDisorderAssessment:
                     return _regulationRepository.HasResult(evalId);
-                case EvalType.DiscriminationDisorder:
+                case EvalType.DiscriminationDisorderAssessment:
                     return _discriminationRepository.HasResult(evalId);
                 default:
                     // Unknown evaluation types count as submitted. Callers that check this before
@@ -631,9 +631,9 @@ namespace SensoryProfileAssessment.BLL.Services
 
         private static bool SupportsQr(EvalType evalType)
         {
-            return evalType == EvalType.Alertness
-                || evalType == EvalType.RegulationDisorder
-                || evalType == EvalType.DiscriminationDisorder;
+            return evalType == EvalType.AlertnessAssessment
+                || evalType == EvalType.RegulationDisorderAssessment
+                || evalType == EvalType.DiscriminationDisorderAssessment;
         }
 
         /// <summary>
@@ -699,11 +699,11 @@ namespace SensoryProfileAssessment.BLL.Services
         {
             switch (evalType)
             {
-                case EvalType.Alertness:
+                case EvalType.AlertnessAssessment:
                     return "ALERTNESS";
-                case EvalType.RegulationDisorder:
+                case EvalType.RegulationDisorderAssessment:
                     return "REGULATION_DISORDER";
-                case EvalType.DiscriminationDisorder:
+                case EvalType.DiscriminationDisorderAssessment:
                     return "DISCRIMINATION_DISORDER";
                 default:
                     // Unreachable for callers that first passed SupportsQr. The empty code would

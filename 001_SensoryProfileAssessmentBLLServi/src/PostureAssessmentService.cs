@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using PdfSharp.Drawing;
+using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
 using SensoryProfileAssessment.DAL.Repositories;
@@ -389,7 +390,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 return OperationResult.Fail("评估记录不存在。");
             }
 
-            if (evaluation.EvalType != EvalType.Posture)
+            if (evaluation.EvalType != EvalType.PostureDisorderAssessment)
             {
                 return OperationResult.Fail("当前评估不是姿势障碍评估。");
             }
@@ -1507,7 +1508,7 @@ namespace SensoryProfileAssessment.BLL.Services
                     return;
                 }
 
-                PdfReportHelper.DrawFooter(graphics, pageNo, organizationName, pageWidth, pageHeight, forceDraw: true);
+                PdfReportHelper.DrawFooter(graphics, pageNo, organizationName, pageWidth, pageHeight, includeGenerationTime: true);
             };
 
             Action newPage = () =>

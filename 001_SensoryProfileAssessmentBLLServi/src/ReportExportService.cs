@@ -1,5 +1,6 @@
 using System;
 using PdfSharp.Drawing;
+using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Pdf;
 using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.DAL.Repositories;

@@ -6,6 +6,7 @@ using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.Model.Enums;
 using SensoryProfileAssessment.DAL.Repositories;
 using PdfSharp.Drawing;
+using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
 
@@ -263,7 +264,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 return OperationResult.Fail("评估记录不存在。");
             }
 
-            if (eval.EvalType != EvalType.SensoryDiscrimination)
+            if (eval.EvalType != EvalType.DiscriminationDisorderAssessment)
             {
                 return OperationResult.Fail("当前评估不是区辨障碍评估。");
             }
@@ -299,7 +300,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 return OperationResult.Fail("评估记录不存在。");
             }
 
-            if (eval.EvalType != EvalType.SensoryDiscrimination)
+            if (eval.EvalType != EvalType.DiscriminationDisorderAssessment)
             {
                 return OperationResult.Fail("当前评估不是区辨障碍评估。");
             }

@@ -1,8 +1,8 @@
-using SensoryProfileAssessment.BLL.Policies;
 using SensoryProfileAssessment.DAL.Repositories;
 using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.Model.Enums;
 using PdfSharp.Drawing;
+using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
 using System;
@@ -270,7 +270,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 return OperationResult.Fail("评估记录不存在。");
             }
 
-            if (evaluation.EvalType != EvalType.SensoryRegulation)
+            if (evaluation.EvalType != EvalType.RegulationDisorderAssessment)
             {
                 return OperationResult.Fail("当前评估不是调节障碍评估。");
             }
@@ -306,7 +306,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 return OperationResult.Fail("评估记录不存在。");
             }
 
-            if (evaluation.EvalType != EvalType.SensoryRegulation)
+            if (evaluation.EvalType != EvalType.RegulationDisorderAssessment)
             {
                 return OperationResult.Fail("当前评估不是调节障碍评估。");
             }
@@ -1113,7 +1113,7 @@ namespace SensoryProfileAssessment.BLL.Services
                     return;
                 }
 
-                PdfReportHelper.DrawFooter(graphics, pageNo, organizationName, pageWidth, pageHeight, drawWatermark: true);
+                PdfReportHelper.DrawFooter(graphics, pageNo, organizationName, pageWidth, pageHeight, includeGenerationTime: true);
             };
 
             Action newPage = () =>

@@ -313,10 +313,10 @@ namespace SensoryProfileAssessment.DAL.Repositories
                 case "ORGADMIN":
                 case "ORG_ADMIN":
                     return UserRole.OrgAdmin;
-                // Any unrecognised, empty or null code maps to the Evaluator role rather than
+                // Any unrecognised, empty or null code maps to the Assessor role rather than
                 // throwing.
                 default:
-                    return UserRole.Evaluator;
+                    return UserRole.Assessor;
             }
         }
     }

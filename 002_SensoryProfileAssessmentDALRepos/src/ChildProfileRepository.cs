@@ -260,7 +260,7 @@ OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY;";
 
     /// <summary>
     /// Accepts both the joined and the underscore spellings of each code. Anything unrecognised,
-    /// including null, reads as Normal.
+    /// including null, reads as Other.
     /// </summary>
     private static ChildCategory ParseCategory(string categoryCode)
     {
@@ -280,9 +280,9 @@ OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY;";
           return ChildCategory.LearningDisability;
         case "SENSORYDISORDER":
         case "SI_DISORDER":
-          return ChildCategory.SIDisorder;
+          return ChildCategory.SensoryDisorder;
         default:
-          return ChildCategory.Normal;
+          return ChildCategory.Other;
       }
     }
   }

@@ -656,15 +656,15 @@ END CATCH";
         {
             switch (value)
             {
-                case EvalType.儿童注意力缺陷:
+                case EvalType.AlertnessAssessment:
                     return "ALERTNESS";
-                case EvalType.儿童感觉统合失调:
+                case EvalType.RegulationDisorderAssessment:
                     return "REGULATION_DISORDER";
-                case EvalType.儿童感觉辨别失调:
+                case EvalType.DiscriminationDisorderAssessment:
                     return "DISCRIMINATION_DISORDER";
-                case EvalType.儿童姿势协调失调:
+                case EvalType.PostureDisorderAssessment:
                     return "POSTURE_DISORDER";
-                case EvalType.儿童感觉统合障碍:
+                case EvalType.PraxisDisorderAssessment:
                     return "PRAXIS_DISORDER";
                 default:
                     throw new InvalidOperationException("不支持的评估类别枚举值: " + value.ToString());
@@ -678,15 +678,15 @@ END CATCH";
             switch (normalized)
             {
                 case "ALERTNESS":
-                    return EvalType.儿童注意力缺陷;
+                    return EvalType.AlertnessAssessment;
                 case "REGULATION_DISORDER":
-                    return EvalType.儿童感觉统合失调;
+                    return EvalType.RegulationDisorderAssessment;
                 case "DISCRIMINATION_DISORDER":
-                    return EvalType.儿童感觉辨别失调;
+                    return EvalType.DiscriminationDisorderAssessment;
                 case "POSTURE_DISORDER":
-                    return EvalType.儿童姿势协调失调;
+                    return EvalType.PostureDisorderAssessment;
                 case "PRAXIS_DISORDER":
-                    return EvalType.儿童感觉统合障碍;
+                    return EvalType.PraxisDisorderAssessment;
                 default:
                     throw new InvalidOperationException("发现已移除或未知的评估类别代码: " + evalTypeCode + "。请先执行数据库迁移脚本清理旧数据。");
             }

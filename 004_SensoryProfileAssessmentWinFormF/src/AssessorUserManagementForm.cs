@@ -94,7 +94,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
             _cboRole.DisplayMember = "Text";
             _cboRole.ValueMember = "Value";
             _cboRole.DataSource = UiTextMapper.GetRoleOptions();
-            _cboRole.SelectedValue = UserRole.AssessorUser;
+            _cboRole.SelectedValue = UserRole.Assessor;
 
             _cboStatus.DropDownStyle = ComboBoxStyle.DropDownList;
             _cboStatus.DisplayMember = "Text";
@@ -231,13 +231,13 @@ namespace SensoryProfileAssessment.WinForm.Forms
             // assessor accounts. The combo is then disabled.
             _cboRole.DataSource = new List<EnumOption<UserRole>>
             {
-                new EnumOption<UserRole>(UserRole.AssessorUser, "评估人员")
+                new EnumOption<UserRole>(UserRole.Assessor, "评估人员")
             };
             // Re-applied after the new DataSource so Save can still cast SelectedValue to
             // UserRole.
             _cboRole.DisplayMember = "Text";
             _cboRole.ValueMember = "Value";
-            _cboRole.SelectedValue = UserRole.AssessorUser;
+            _cboRole.SelectedValue = UserRole.Assessor;
             _cboRole.Enabled = false;
         }
 
@@ -422,7 +422,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
             _txtName.Text = string.Empty;
             _txtMobile.Text = string.Empty;
             _txtPassword.Text = string.Empty;
-            _cboRole.SelectedValue = UserRole.AssessorUser;
+            _cboRole.SelectedValue = UserRole.Assessor;
             _cboStatus.SelectedValue = RecordStatus.Enabled;
             _chkCreate.Checked = false;
             _chkEdit.Checked = false;

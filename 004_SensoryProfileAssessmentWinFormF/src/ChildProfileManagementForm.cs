@@ -695,19 +695,19 @@ namespace SensoryProfileAssessment.WinForm.Forms
                     category = ChildCategory.Autism;
                     return true;
                 case "智力障碍":
-                    category = ChildCategory.IntellectualDisability;
+                    category = ChildCategory.Intelligence;
                     return true;
                 case "听觉障碍":
-                    category = ChildCategory.HearingImpairment;
+                    category = ChildCategory.Hearing;
                     return true;
                 case "语言发育迟缓":
-                    category = ChildCategory.LanguageDevelopmentDelay;
+                    category = ChildCategory.LanguageDelay;
                     return true;
                 case "学习障碍":
-                    category = ChildCategory.LearningDisorder;
+                    category = ChildCategory.LearningDisability;
                     return true;
                 case "感觉统合失调":
-                    category = ChildCategory.SensoryIntegrationDysfunction;
+                    category = ChildCategory.SensoryDisorder;
                     return true;
                 case "其他":
                     category = ChildCategory.Other;

@@ -50,7 +50,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
             _cboStatus.ValueMember = "Value";
             _cboStatus.DataSource = UiTextMapper.GetStatusOptions();
             // Set after DataSource so there is a bound item whose Value can match.
-            _cboStatus.SelectedValue = RecordStatus.Active;
+            _cboStatus.SelectedValue = RecordStatus.Enabled;
             UiStyleHelper.ApplyActionButtonStyle(_btnNew, "新建", UiStyleHelper.IconNew(), 108);
             UiStyleHelper.ApplyActionButtonStyle(_btnSave, "保存", UiStyleHelper.IconSave(), 108);
             UiStyleHelper.ApplyActionButtonStyle(_btnDelete, "删除", UiStyleHelper.IconDelete(), 108);
@@ -211,7 +211,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
             _numQuota.Value = 0;
             _txtContact.Text = string.Empty;
             _txtPhone.Text = string.Empty;
-            _cboStatus.SelectedValue = RecordStatus.Active;
+            _cboStatus.SelectedValue = RecordStatus.Enabled;
         }
 
     }

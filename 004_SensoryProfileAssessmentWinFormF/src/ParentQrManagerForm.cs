@@ -467,11 +467,11 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
             switch (evalType.Value)
             {
-                case EvalType.Arousal:
+                case EvalType.AlertnessAssessment:
                     return "警醒度评估";
-                case EvalType.Regulation:
+                case EvalType.RegulationDisorderAssessment:
                     return "感觉调节障碍评估";
-                case EvalType.Discrimination:
+                case EvalType.DiscriminationDisorderAssessment:
                     return "感觉区辨障碍评估";
                 default:
                     return "家长问卷";
@@ -505,9 +505,9 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
         private static bool SupportsQr(EvalType evalType)
         {
-            return evalType == EvalType.Arousal ||
-                   evalType == EvalType.Regulation ||
-                   evalType == EvalType.Discrimination;
+            return evalType == EvalType.AlertnessAssessment ||
+                   evalType == EvalType.RegulationDisorderAssessment ||
+                   evalType == EvalType.DiscriminationDisorderAssessment;
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace SensoryProfileAssessment.WinForm.Helpers
             {
                 new EnumOption<UserRole>(UserRole.SuperAdmin, "超级管理员"),
                 new EnumOption<UserRole>(UserRole.OrgAdmin, "机构管理员"),
-                new EnumOption<UserRole>(UserRole.Evaluator, "评估人员")
+                new EnumOption<UserRole>(UserRole.Assessor, "评估人员")
             };
         }
 
@@ -43,12 +43,12 @@ namespace SensoryProfileAssessment.WinForm.Helpers
         {
             return new List<EnumOption<ChildCategory>>
             {
-                new EnumOption<ChildCategory>(ChildCategory.AutismSpectrumDisorder, "孤独症"),
-                new EnumOption<ChildCategory>(ChildCategory.IntellectualDisability, "智力障碍"),
-                new EnumOption<ChildCategory>(ChildCategory.HearingImpairment, "听觉障碍"),
-                new EnumOption<ChildCategory>(ChildCategory.LanguageDevelopmentDelay, "语言发育迟缓"),
+                new EnumOption<ChildCategory>(ChildCategory.Autism, "孤独症"),
+                new EnumOption<ChildCategory>(ChildCategory.Intelligence, "智力障碍"),
+                new EnumOption<ChildCategory>(ChildCategory.Hearing, "听觉障碍"),
+                new EnumOption<ChildCategory>(ChildCategory.LanguageDelay, "语言发育迟缓"),
                 new EnumOption<ChildCategory>(ChildCategory.LearningDisability, "学习障碍"),
-                new EnumOption<ChildCategory>(ChildCategory.SensoryIntegrationDisorder, "感觉统合失调"),
+                new EnumOption<ChildCategory>(ChildCategory.SensoryDisorder, "感觉统合失调"),
                 new EnumOption<ChildCategory>(ChildCategory.Other, "其他")
             };
         }
@@ -84,17 +84,17 @@ namespace SensoryProfileAssessment.WinForm.Helpers
         {
             switch (value)
             {
-                case ChildCategory.AutismSpectrumDisorder:
+                case ChildCategory.Autism:
                     return "孤独症";
-                case ChildCategory.IntellectualDisability:
+                case ChildCategory.Intelligence:
                     return "智力障碍";
-                case ChildCategory.HearingImpairment:
+                case ChildCategory.Hearing:
                     return "听觉障碍";
-                case ChildCategory.LanguageDevelopmentDelay:
+                case ChildCategory.LanguageDelay:
                     return "语言发育迟缓";
                 case ChildCategory.LearningDisability:
                     return "学习障碍";
-                case ChildCategory.SensoryIntegrationDisorder:
+                case ChildCategory.SensoryDisorder:
                     return "感觉统合失调";
                 // An unlisted category, including an undefined number, shows as Other.
                 default:
@@ -111,11 +111,11 @@ namespace SensoryProfileAssessment.WinForm.Helpers
         {
             return new List<EnumOption<EvalType>>
             {
-                new EnumOption<EvalType>(EvalType.Alertness, "警醒度评估"),
-                new EnumOption<EvalType>(EvalType.SensoryRegulation, "调节障碍评估"),
-                new EnumOption<EvalType>(EvalType.SensoryDiscrimination, "区辨障碍评估"),
-                new EnumOption<EvalType>(EvalType.Posture, "姿势障碍评估"),
-                new EnumOption<EvalType>(EvalType.Dyspraxia, "动作运用障碍评估")
+                new EnumOption<EvalType>(EvalType.AlertnessAssessment, "警醒度评估"),
+                new EnumOption<EvalType>(EvalType.RegulationDisorderAssessment, "调节障碍评估"),
+                new EnumOption<EvalType>(EvalType.DiscriminationDisorderAssessment, "区辨障碍评估"),
+                new EnumOption<EvalType>(EvalType.PostureDisorderAssessment, "姿势障碍评估"),
+                new EnumOption<EvalType>(EvalType.PraxisDisorderAssessment, "动作运用障碍评估")
             };
         }
 
@@ -123,15 +123,15 @@ namespace SensoryProfileAssessment.WinForm.Helpers
         {
             switch (value)
             {
-                case EvalType.Alertness:
+                case EvalType.AlertnessAssessment:
                     return "警醒度评估";
-                case EvalType.SensoryRegulation:
+                case EvalType.RegulationDisorderAssessment:
                     return "调节障碍评估";
-                case EvalType.SensoryDiscrimination:
+                case EvalType.DiscriminationDisorderAssessment:
                     return "区辨障碍评估";
-                case EvalType.Posture:
+                case EvalType.PostureDisorderAssessment:
                     return "姿势障碍评估";
-                case EvalType.Dyspraxia:
+                case EvalType.PraxisDisorderAssessment:
                     return "动作运用障碍评估";
                 default:
                     // An undefined or newly added value shows its enum name rather than a fixed
