@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.Model.Enums;
@@ -719,9 +720,15 @@ namespace SensoryProfileAssessment.BLL.Services
 
         private static string BuildQrCodeUrl(string targetUrl)
         {
-            // The QR image is rendered by the public qrserver.com service. The whole parent URL is
-            // escaped as a single data parameter.
-            return "https://api.qrserver.com/v1/create-qr-code/?size=320x320&data=" + Uri.EscapeDataString(targetUrl ?? string.Empty);
+            // The QR image is rendered by the service at appSettings QrCodeServiceUrl, by default the
+            // public qrserver.com service. The whole parent URL is escaped as a single data parameter.
+            var serviceUrl = ConfigurationManager.AppSettings["QrCodeServiceUrl"];
+            if (string.IsNullOrWhiteSpace(serviceUrl))
+            {
+                serviceUrl = "https://api.qrserver.com/v1/create-qr-code/";
+            }
+
+            return serviceUrl.Trim() + "?size=320x320&data=" + Uri.EscapeDataString(targetUrl ?? string.Empty);
         }
 
         private static OperationResult<ParentLinkValidationInfo> FailValidation(string message, string errorCode)

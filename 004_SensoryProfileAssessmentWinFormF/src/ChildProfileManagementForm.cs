@@ -718,6 +718,22 @@ namespace SensoryProfileAssessment.WinForm.Forms
             }
         }
 
+        private static bool TryParseGender(string text, out Gender gender)
+        {
+            switch ((text ?? string.Empty).Trim())
+            {
+                case "男":
+                    gender = Gender.Male;
+                    return true;
+                case "女":
+                    gender = Gender.Female;
+                    return true;
+                default:
+                    gender = Gender.Male;
+                    return false;
+            }
+        }
+
         /// <summary>
         /// Date-formatted numeric cells are read directly. Anything else goes through the cell
         /// text, using current-culture parsing first and then the listed invariant formats. The
