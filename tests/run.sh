@@ -1,11 +1,13 @@
 #!/usr/bin/env bash
 # Builds the program, starts the SQL Server stand-in on a new database, runs the tests under Mono
-# and stops the stand-in.
+# and stops the stand-in. SQL_STAND_IN_PORT picks another port than the one in the tests' app.config.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 . stubs/stand-ins.sh
 dotnet build SensoryProfileAssessment.slnx
 work=$(mktemp -d)
 trap 'stop_stand_ins; rm -rf "$work"' EXIT
-start_stand_ins 14331 "$work/test.db"
+port=${SQL_STAND_IN_PORT:-14331}
+sed -i "s/127\.0\.0\.1,14331;/127.0.0.1,$port;/" tests/SensoryProfileAssessment.Tests/bin/Debug/net48/SensoryProfileAssessment.Tests.dll.config
+start_stand_ins "$port" "$work/test.db"
 dotnet test tests/SensoryProfileAssessment.Tests --no-build

@@ -1,0 +1,80 @@
+using System;
+using System.Threading;
+using SensoryProfileAssessment.BLL.Services;
+using SensoryProfileAssessment.Model.Entities;
+using SensoryProfileAssessment.Model.Enums;
+using Xunit;
+
+namespace SensoryProfileAssessment.Tests
+{
+    /// <summary>
+    /// Signs in and creates the rows a test needs through the services, on the SQL Server stand-in
+    /// that tests/run.sh starts with the seed data. Every name and mobile is new, so tests don't
+    /// meet each other's rows.
+    /// </summary>
+    internal static class TestData
+    {
+        public const string Password = "Passw0rd!";
+        private static int _counter = Environment.TickCount & 0xFFFF;
+
+        public static string Unique(string prefix)
+        {
+            return prefix + Interlocked.Increment(ref _counter);
+        }
+
+        public static string UniqueMobile()
+        {
+            return "139" + Interlocked.Increment(ref _counter).ToString("D8");
+        }
+
+        public static CurrentUserContext SignIn(string mobile, string password)
+        {
+            var result = new AuthService().Login(mobile, password);
+            Assert.True(result.Success, result.Message);
+            return result.Data;
+        }
+
+        public static CurrentUserContext SuperAdmin()
+        {
+            return SignIn("13800000000", "Admin@2026");
+        }
+
+        public static long CreateOrganization(int quota)
+        {
+            var result = new OrganizationService().Create(SuperAdmin(), new Organization { OrgName = Unique("测试机构"), AuthQuota = quota });
+            Assert.True(result.Success, result.Message);
+            return result.Data;
+        }
+
+        /// <summary>An assessor of the organisation with every permission, signed in.</summary>
+        public static CurrentUserContext CreateAssessor(long orgId)
+        {
+            string mobile = UniqueMobile();
+            var result = new AssessorUserService().Create(SuperAdmin(), new AssessorUser
+            {
+                OrgId = orgId, RealName = Unique("评估员"), Mobile = mobile, RoleCode = UserRole.Assessor,
+                CanCreateEval = true, CanEditEval = true, CanDeleteEval = true, CanViewResult = true, CanExportReport = true, CanCreateParentLink = true
+            }, Password);
+            Assert.True(result.Success, result.Message);
+            return SignIn(mobile, Password);
+        }
+
+        public static long CreateChild(CurrentUserContext user, DateTime birthDate)
+        {
+            var result = new ChildProfileService().Create(user, new ChildProfile
+            {
+                ChildName = Unique("儿童"), Gender = Gender.Female, BirthDate = birthDate, CategoryCode = ChildCategory.Autism, IsInTraining = true
+            });
+            Assert.True(result.Success, result.Message);
+            return result.Data;
+        }
+
+        public static EvaluationRecord CreateEvaluation(CurrentUserContext user, long childId, EvalType type)
+        {
+            var service = new EvaluationService();
+            var created = service.Create(user, new EvaluationRecord { ChildId = childId, EvalType = type, EvalTime = DateTime.Now });
+            Assert.True(created.Success, created.Message);
+            return service.GetById(user, created.Data).Data;
+        }
+    }
+}
