@@ -8,6 +8,6 @@ dotnet build SensoryProfileAssessment.slnx
 work=$(mktemp -d)
 trap 'stop_stand_ins; rm -rf "$work"' EXIT
 port=${SQL_STAND_IN_PORT:-14331}
-sed -i "s/127\.0\.0\.1,14331;/127.0.0.1,$port;/" tests/SensoryProfileAssessment.Tests/bin/Debug/net48/SensoryProfileAssessment.Tests.dll.config
+sed -i "s/127\.0\.0\.1,[0-9]*;/127.0.0.1,$port;/" tests/SensoryProfileAssessment.Tests/bin/Debug/net48/SensoryProfileAssessment.Tests.dll.config
 start_stand_ins "$port" "$work/test.db"
 dotnet test tests/SensoryProfileAssessment.Tests --no-build
