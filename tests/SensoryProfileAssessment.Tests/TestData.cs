@@ -76,5 +76,13 @@ namespace SensoryProfileAssessment.Tests
             Assert.True(created.Success, created.Message);
             return service.GetById(user, created.Data).Data;
         }
+
+        /// <summary>An answer to every alertness question the entry service hands out for the evaluation, all with one value (1-5).</summary>
+        public static System.Collections.Generic.List<AlertnessAnswerItem> FullAlertnessAnswers(CurrentUserContext user, long evalId, int value)
+        {
+            var questions = new AlertnessAssessmentService().GetQuestions(user, evalId);
+            Assert.True(questions.Success, questions.Message);
+            return questions.Data.ConvertAll(q => new AlertnessAnswerItem { QuestionId = q.Id, QuestionCode = q.QuestionCode, AnswerValue = value });
+        }
     }
 }
