@@ -320,8 +320,8 @@ namespace SensoryProfileAssessment.WinForm.Forms
                 return;
             }
 
-            ShowInfo("链接生成成功。");
             LoadData();
+            ShowInfo("链接生成成功。");
         }
 
         private void CloseCurrentLink()
@@ -333,8 +333,8 @@ namespace SensoryProfileAssessment.WinForm.Forms
                 return;
             }
 
-            ShowInfo("链接已关闭。");
             LoadData();
+            ShowInfo("链接已关闭。");
         }
 
         private void ReactivateLink()
@@ -366,8 +366,8 @@ namespace SensoryProfileAssessment.WinForm.Forms
                 return;
             }
 
-            ShowInfo("链接已重新激活。");
             LoadData();
+            ShowInfo("链接已重新激活。");
         }
 
         private void ReopenForParent()
@@ -381,8 +381,8 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
             // The success text comes from the service itself, unlike the other actions, which show
             // fixed messages.
-            ShowInfo(result.Message);
             LoadData();
+            ShowInfo(result.Message);
         }
 
         private void CopyUrl()
