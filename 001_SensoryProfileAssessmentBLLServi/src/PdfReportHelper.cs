@@ -230,6 +230,8 @@ namespace SensoryProfileAssessment.BLL.Services
             {
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "simhei.ttf"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "simfang.ttf"),
+                // Droid Sans Fallback has no Latin letters or digits; AR PL SungtiL GB has both.
+                "/usr/share/fonts/truetype/arphic-gbsn00lp/gbsn00lp.ttf",
                 "/usr/share/fonts/truetype/droid/DroidSansFallbackFull.ttf"
             };
 
