@@ -576,8 +576,10 @@ namespace SensoryProfileAssessment.BLL.Services
                 2,
                 MidpointRounding.AwayFromZero);
 
-            decimal totalSum = Math.Round(scoreByCode.Values.Sum(), 1, MidpointRounding.AwayFromZero);
-            string overallLevel = ResolveOverallLevel(scoreByCode, totalSum);
+            // The sum, the level and the advice count the six dimensions, not the balance sub-items.
+            Dictionary<string, decimal> dimensionScores = DimensionOrder.ToDictionary(code => code, code => scoreByCode[code], StringComparer.OrdinalIgnoreCase);
+            decimal totalSum = Math.Round(dimensionScores.Values.Sum(), 1, MidpointRounding.AwayFromZero);
+            string overallLevel = ResolveOverallLevel(dimensionScores, totalSum);
 
             PostureAssessmentResult result = new PostureAssessmentResult
             {
@@ -611,7 +613,7 @@ namespace SensoryProfileAssessment.BLL.Services
             };
 
             result.Conclusion = BuildConclusion(result);
-            result.InterventionAdvice = BuildInterventionAdvice(result, scoreByCode, totalSum);
+            result.InterventionAdvice = BuildInterventionAdvice(result, dimensionScores, totalSum);
 
             return result;
         }
