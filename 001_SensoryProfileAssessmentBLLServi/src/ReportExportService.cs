@@ -94,6 +94,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 page.Width, contentWidth, currentY);
 
             // 保存文档
+            graphics.Dispose();
             PdfReportHelper.SavePdfReport(document, filePath, result.EvalId, builder.GetExportTypeCode(), null);
         }
 
