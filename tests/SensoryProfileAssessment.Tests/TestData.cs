@@ -76,5 +76,20 @@ namespace SensoryProfileAssessment.Tests
             Assert.True(created.Success, created.Message);
             return service.GetById(user, created.Data).Data;
         }
+
+        /// <summary>The text of a PDF file, by poppler's pdftotext.</summary>
+        public static string PdfText(string pdfPath)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("pdftotext", "\"" + pdfPath + "\" -")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8
+            };
+            using (var process = System.Diagnostics.Process.Start(start))
+            {
+                string text = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return text;
+            }
+        }
     }
 }

@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using SensoryProfileAssessment.BLL.Services;
+using SensoryProfileAssessment.DAL.Infrastructure;
+using SensoryProfileAssessment.DAL.Repositories;
+using SensoryProfileAssessment.Model.Entities;
+using SensoryProfileAssessment.Model.Enums;
+using Xunit;
+
+namespace SensoryProfileAssessment.Tests
+{
+    /// <summary>Posture assessment, the dyspraxia report export and intervention templates, on the stand-in.</summary>
+    public class PostureAndReportTests
+    {
+        [Fact]
+        public void Posture_DraftSubmitScoresFromTemplateAndExportsPdf()
+        {
+            PdfReportHelper.ConfigureFonts();
+            var assessor = TestData.CreateAssessor(TestData.CreateOrganization(5));
+            long childId = TestData.CreateChild(assessor, DateTime.Today.AddYears(-5).AddMonths(-2));
+            var eval = TestData.CreateEvaluation(assessor, childId, EvalType.PostureDisorderAssessment);
+            var service = new PostureAssessmentService();
+
+            // Age 5 reads the "5-6" rows of the seeded timed rules.
+            var answers = new List<PostureAssessmentAnswerItem>
+            {
+                new PostureAssessmentAnswerItem { DimensionCode = "EMT", RawScore = 1 },
+                new PostureAssessmentAnswerItem { DimensionCode = "PS", RawScore = 2 },
+                new PostureAssessmentAnswerItem { DimensionCode = "OM", RawScore = 1 },
+                new PostureAssessmentAnswerItem { DimensionCode = "PE", DurationSeconds = 16, PE_L1_Tremor = true, PE_L1_SmallSwing = true },
+                new PostureAssessmentAnswerItem { DimensionCode = "SF", DurationSeconds = 35 },
+                new PostureAssessmentAnswerItem { DimensionCode = "BRS_EO", DurationSeconds = 13 },
+                new PostureAssessmentAnswerItem { DimensionCode = "BRS_EC", DurationSeconds = 6 },
+                new PostureAssessmentAnswerItem { DimensionCode = "BRD", DurationSeconds = 10 },
+                new PostureAssessmentAnswerItem { DimensionCode = "brr", RawScore = 1 }
+            };
+            Assert.True(service.SaveDraft(assessor, eval.EvalId, answers.Take(3).ToList(), PostureAssessmentService.InputSourceWinForm).Success);
+            Assert.Equal(new[] { "EMT", "OM", "PS" }, service.GetAnswers(assessor, eval.EvalId).Data.Select(a => a.DimensionCode));
+            Assert.Contains("9 个录入项", service.Submit(assessor, eval.EvalId, answers.Take(8).ToList()).Message);
+            Assert.False(service.HasResult(eval.EvalId));
+
+            var submitted = service.Submit(assessor, eval.EvalId, answers, PostureAssessmentService.InputSourceWinForm);
+            Assert.True(submitted.Success, submitted.Message);
+            var result = service.GetResult(assessor, eval.EvalId).Data;
+            Assert.True(service.HasResult(eval.EvalId));
+            Assert.Equal(2.5M, result.ScorePE);          // 15-20 s is 2, tremor + small swing +0.5
+            Assert.Equal(1M, result.ScoreSF);            // >= 30 s
+            Assert.Equal(new int?[] { 1, 1, 2, 1 }, new[] { result.ScoreBRS_EO, result.ScoreBRS_EC, result.ScoreBRD, result.ScoreBRR });
+            Assert.Equal(2, result.ScoreBR);             // the worst balance sub-item
+            Assert.Equal("边缘", result.LevelPE);
+            Assert.Equal(9.5M, result.TotalSum);         // the six dimensions only
+            Assert.Equal(1.55M, result.TotalScore);
+            Assert.Equal("边缘", result.OverallLevel);
+            Assert.Contains("【近端稳定度边缘干预】", result.InterventionAdvice);
+            Assert.Contains("PE L1 代偿", result.CompensationFlags);
+
+            string pdf = Path.Combine(Path.GetTempPath(), TestData.Unique("posture") + ".pdf");
+            var exported = service.ExportReport(assessor, eval.EvalId, pdf);
+            Assert.True(exported.Success, exported.Message);
+            Assert.Contains(result.ChildName, TestData.PdfText(exported.Data));
+        }
+
+        [Fact]
+        public void Posture_TemplateRulesForPreviewMethodAndOptions()
+        {
+            var service = new PostureAssessmentService();
+            DateTime now = DateTime.Now;
+            Assert.Equal(2, service.PreviewTimedScore("SF", 25, now.AddYears(-5), now));   // 5-6: 20-30 s
+            Assert.Equal(3, service.PreviewTimedScore("SF", 25, now.AddYears(-7), now));   // 6+: 20-45 s
+            Assert.Equal(0, service.PreviewTimedScore("EMT", 25, now.AddYears(-7), now));
+            Assert.EndsWith("计时保持秒数。", service.GetDimensionEvalMethod("pe"));
+            Assert.Equal("5分：无保护性反应，无法维持平衡", service.GetNonTimedScoreOptions("BRR").Last());
+        }
+
+        [Fact]
+        public void DyspraxiaReport_ExportWritesPdfAndLogRow()
+        {
+            PdfReportHelper.ConfigureFonts();
+            var assessor = TestData.CreateAssessor(TestData.CreateOrganization(5));
+            var eval = TestData.CreateEvaluation(assessor, TestData.CreateChild(assessor, new DateTime(2019, 6, 1)), EvalType.PraxisDisorderAssessment);
+            var repository = new DyspraxiaAssessmentRepository();
+            repository.SaveResult(new DyspraxiaAssessmentResult
+            {
+                EvalId = eval.EvalId, ChildName = eval.ChildName, AgeGroup = "5-6", ScoreIdeation = 3, ScorePlanning = 5, ScoreExecution = 1,
+                ScoreSomato = 3, ScoreBilateral = 1, TotalScore = 13, OverallLevel = "Borderline", DisorderTypes = "动作计划障碍",
+                CompositeFlag = true, WarningText = "多维度同时受损", Conclusion = "动作计划明显受限。"
+            });
+
+            string dir = Path.Combine(Path.GetTempPath(), TestData.Unique("praxis"));
+            var exported = new ReportExportService().ExportPdfReport(repository.GetResult(eval.EvalId), new DyspraxiaPdfReportBuilder(), dir,
+                assessor.RealName, "测试机构", eval.EvalTime, assessor.UserId);
+
+            Assert.True(exported.Success, exported.Message);
+            Assert.StartsWith(Path.Combine(dir, eval.ChildName + "_动作运用障碍评估_"), exported.Data);
+            string text = TestData.PdfText(exported.Data);
+            Assert.Contains("动作运用障碍评估报告", text);
+            Assert.Contains(eval.ChildName, text);
+            Assert.Equal(exported.Data, SqlDbHelper.ExecuteScalar("SELECT FilePath FROM dbo.ReportExportLog WHERE EvalId = @EvalId AND ExportType = 'PRAXIS_ASSESSMENT_PDF'",
+                new SqlParameter("@EvalId", eval.EvalId)));
+        }
+
+        [Fact]
+        public void InterventionTemplate_CreateEditAndNewVersionKeepOneActive()
+        {
+            var admin = TestData.SuperAdmin();
+            var service = new InterventionTemplateService();
+            string code = TestData.Unique("T");
+            var template = new InterventionTemplate
+            {
+                AssessmentType = "Posture", SeverityLevel = "Borderline", DimensionCode = code, TemplateTitle = "测试模板", TemplateContent = "训练内容", IsActive = true
+            };
+            var created = service.Save(admin, template);
+            Assert.True(created.Success, created.Message);
+            Assert.False(service.Save(TestData.CreateAssessor(TestData.CreateOrganization(1)), template).Success);
+            Assert.Equal("模板内容不能为空。", service.Save(admin, new InterventionTemplate { AssessmentType = "Posture", SeverityLevel = "Borderline", DimensionCode = code, TemplateTitle = "空", TemplateContent = " " }).Message);
+
+            var stored = service.GetList(admin, "Posture").Data.Single(t => t.TemplateId == created.Data);
+            Assert.Equal(1, stored.VersionNo);
+            stored.TemplateContent = "改后的训练内容";
+            Assert.True(service.Save(admin, stored).Success);
+
+            var next = service.CreateNewVersion(admin, stored.TemplateId);
+            Assert.True(next.Success, next.Message);
+            var versions = service.GetList(admin, "Posture").Data.Where(t => t.DimensionCode == code).ToList();
+            Assert.Equal(new[] { 2, 1 }, versions.Select(t => t.VersionNo));
+            Assert.Equal(new[] { true, false }, versions.Select(t => t.IsActive));
+            Assert.Equal("改后的训练内容", versions[0].TemplateContent);
+            Assert.Equal(next.Data, new InterventionTemplateRepository().GetActiveTemplates("Posture", "Borderline", null, new List<string> { code }).Single().TemplateId);
+        }
+    }
+}
