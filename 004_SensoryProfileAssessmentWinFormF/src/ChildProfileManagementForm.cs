@@ -489,44 +489,52 @@ namespace SensoryProfileAssessment.WinForm.Forms
                     return;
                 }
 
-                var workbook = new XSSFWorkbook();
-                var sheet = workbook.CreateSheet(ImportSheetName);
-
-                // The column order here must match the cell indices read in ImportFromExcel (0 =
-                // name through 6 = remark).
-                var headerRow = sheet.CreateRow(0);
-                headerRow.CreateCell(0).SetCellValue("姓名");
-                headerRow.CreateCell(1).SetCellValue("性别");
-                headerRow.CreateCell(2).SetCellValue("出生日期");
-                headerRow.CreateCell(3).SetCellValue("类别");
-                headerRow.CreateCell(4).SetCellValue("联系人");
-                headerRow.CreateCell(5).SetCellValue("联系电话");
-                headerRow.CreateCell(6).SetCellValue("备注");
-
-                var sampleRow = sheet.CreateRow(1);
-                sampleRow.CreateCell(0).SetCellValue("示例儿童");
-                sampleRow.CreateCell(1).SetCellValue("男");
-                sampleRow.CreateCell(2).SetCellValue("2020-01-15");
-                // The category text must exactly match one of the cases in TryParseCategory, or
-                // the row is rejected.
-                sampleRow.CreateCell(3).SetCellValue("感觉统合失调");
-                sampleRow.CreateCell(4).SetCellValue("张家长");
-                sampleRow.CreateCell(5).SetCellValue("13800000000");
-                sampleRow.CreateCell(6).SetCellValue("备注示例");
-
-                // Auto-sizes the seven columns 0..6 that the header row fills.
-                for (var i = 0; i <= 6; i++)
-                {
-                    sheet.AutoSizeColumn(i);
-                }
-
-                using (var stream = new FileStream(dialog.FileName, FileMode.Create, FileAccess.Write))
-                {
-                    workbook.Write(stream, false);
-                }
+                WriteImportTemplate(dialog.FileName);
             }
 
             MessageBox.Show("模板下载成功。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        /// <summary>
+        /// Writes the import template (header row and one sample row) to the file.
+        /// </summary>
+        internal static void WriteImportTemplate(string fileName)
+        {
+            var workbook = new XSSFWorkbook();
+            var sheet = workbook.CreateSheet(ImportSheetName);
+
+            // The column order here must match the cell indices read in ImportFromExcel (0 =
+            // name through 6 = remark).
+            var headerRow = sheet.CreateRow(0);
+            headerRow.CreateCell(0).SetCellValue("姓名");
+            headerRow.CreateCell(1).SetCellValue("性别");
+            headerRow.CreateCell(2).SetCellValue("出生日期");
+            headerRow.CreateCell(3).SetCellValue("类别");
+            headerRow.CreateCell(4).SetCellValue("联系人");
+            headerRow.CreateCell(5).SetCellValue("联系电话");
+            headerRow.CreateCell(6).SetCellValue("备注");
+
+            var sampleRow = sheet.CreateRow(1);
+            sampleRow.CreateCell(0).SetCellValue("示例儿童");
+            sampleRow.CreateCell(1).SetCellValue("男");
+            sampleRow.CreateCell(2).SetCellValue("2020-01-15");
+            // The category text must exactly match one of the cases in TryParseCategory, or
+            // the row is rejected.
+            sampleRow.CreateCell(3).SetCellValue("感觉统合失调");
+            sampleRow.CreateCell(4).SetCellValue("张家长");
+            sampleRow.CreateCell(5).SetCellValue("13800000000");
+            sampleRow.CreateCell(6).SetCellValue("备注示例");
+
+            // Auto-sizes the seven columns 0..6 that the header row fills.
+            for (var i = 0; i <= 6; i++)
+            {
+                sheet.AutoSizeColumn(i);
+            }
+
+            using (var stream = new FileStream(fileName, FileMode.Create, FileAccess.Write))
+            {
+                workbook.Write(stream, false);
+            }
         }
 
         private void ImportFromExcel()
@@ -549,109 +557,9 @@ namespace SensoryProfileAssessment.WinForm.Forms
                     return;
                 }
 
-                // FileShare.ReadWrite lets the workbook be read while another program still has it
-                // open for writing.
-                using (var stream = new FileStream(dialog.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                if (!ImportRows(dialog.FileName, fixedOrgId, failedMessages, ref successCount))
                 {
-                    IWorkbook workbook = new XSSFWorkbook(stream);
-                    // The first sheet is read whatever its name, so a renamed template sheet still
-                    // imports.
-                    var sheet = workbook.GetSheetAt(0);
-
-                    if (sheet == null)
-                    {
-                        MessageBox.Show("文件中未找到工作表。", "错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                        return;
-                    }
-
-                    // Row 0 is the header, and LastRowNum is zero-based and inclusive. Because
-                    // reading starts at index 1, the template's sample row is imported like any
-                    // other row if it is left in the file.
-                    for (var rowIndex = 1; rowIndex <= sheet.LastRowNum; rowIndex++)
-                    {
-                        var row = sheet.GetRow(rowIndex);
-                        if (row == null)
-                        {
-                            continue;
-                        }
-
-                        var name = GetCellText(row.GetCell(0));
-                        var genderText = GetCellText(row.GetCell(1));
-                        var birthDateCell = row.GetCell(2);
-                        var categoryText = GetCellText(row.GetCell(3));
-                        var contactName = GetCellText(row.GetCell(4));
-                        var contactPhone = GetCellText(row.GetCell(5));
-                        var remark = GetCellText(row.GetCell(6));
-                        var hasAnyContent = !string.IsNullOrWhiteSpace(name)
-                            || !string.IsNullOrWhiteSpace(genderText)
-                            || !string.IsNullOrWhiteSpace(categoryText)
-                            || !string.IsNullOrWhiteSpace(contactName)
-                            || !string.IsNullOrWhiteSpace(contactPhone)
-                            || !string.IsNullOrWhiteSpace(remark)
-                            || !string.IsNullOrWhiteSpace(GetCellText(birthDateCell));
-
-                        // Rows whose seven cells are all blank are skipped silently and are not
-                        // counted as failures.
-                        if (!hasAnyContent)
-                        {
-                            continue;
-                        }
-
-                        // The checks run in a fixed order, and only the first failure is reported
-                        // for each row.
-                        if (string.IsNullOrWhiteSpace(name))
-                        {
-                            // rowIndex is zero-based while spreadsheet rows are numbered from 1,
-                            // so index 1 is reported as row 2.
-                            failedMessages.Add("第 " + (rowIndex + 1) + " 行：姓名不能为空。");
-                            continue;
-                        }
-
-                        if (!TryParseGender(genderText, out var gender))
-                        {
-                            failedMessages.Add("第 " + (rowIndex + 1) + " 行：性别仅支持 男/女。");
-                            continue;
-                        }
-
-                        if (!TryParseBirthDate(birthDateCell, out var birthDate))
-                        {
-                            failedMessages.Add("第 " + (rowIndex + 1) + " 行：出生日期格式无效。");
-                            continue;
-                        }
-
-                        if (!TryParseCategory(categoryText, out var category))
-                        {
-                            failedMessages.Add("第 " + (rowIndex + 1) + " 行：类别无效，请使用模板中的类别文本。");
-                            continue;
-                        }
-
-                        // Imported rows always use the logged-in user's organization and start as
-                        // in training, whatever the editor controls show.
-                        var entity = new ChildProfile
-                        {
-                            OrgId = fixedOrgId,
-                            IsInTraining = true,
-                            ChildName = name,
-                            Gender = gender,
-                            BirthDate = birthDate.Date,
-                            CategoryCode = category,
-                            ContactName = contactName,
-                            ContactPhone = contactPhone,
-                            Remark = remark
-                        };
-
-                        // Each row is created on its own. Rows that succeeded stay saved even when
-                        // later rows fail.
-                        var result = _service.Create(AppSession.CurrentUser, entity);
-                        if (result.Success)
-                        {
-                            successCount++;
-                        }
-                        else
-                        {
-                            failedMessages.Add("第 " + (rowIndex + 1) + " 行：" + result.Message);
-                        }
-                    }
+                    return;
                 }
 
                 LoadData();
@@ -673,6 +581,120 @@ namespace SensoryProfileAssessment.WinForm.Forms
                         "导入结果", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
+        }
+
+        /// <summary>
+        /// Creates a child for every filled row of the workbook's first sheet and adds a message
+        /// for every row refused; false when the file has no sheet.
+        /// </summary>
+        internal bool ImportRows(string fileName, long fixedOrgId, List<string> failedMessages, ref int successCount)
+        {
+            // FileShare.ReadWrite lets the workbook be read while another program still has it
+            // open for writing.
+            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                IWorkbook workbook = new XSSFWorkbook(stream);
+                // The first sheet is read whatever its name, so a renamed template sheet still
+                // imports.
+                var sheet = workbook.GetSheetAt(0);
+
+                if (sheet == null)
+                {
+                    MessageBox.Show("文件中未找到工作表。", "错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return false;
+                }
+
+                // Row 0 is the header, and LastRowNum is zero-based and inclusive. Because
+                // reading starts at index 1, the template's sample row is imported like any
+                // other row if it is left in the file.
+                for (var rowIndex = 1; rowIndex <= sheet.LastRowNum; rowIndex++)
+                {
+                    var row = sheet.GetRow(rowIndex);
+                    if (row == null)
+                    {
+                        continue;
+                    }
+
+                    var name = GetCellText(row.GetCell(0));
+                    var genderText = GetCellText(row.GetCell(1));
+                    var birthDateCell = row.GetCell(2);
+                    var categoryText = GetCellText(row.GetCell(3));
+                    var contactName = GetCellText(row.GetCell(4));
+                    var contactPhone = GetCellText(row.GetCell(5));
+                    var remark = GetCellText(row.GetCell(6));
+                    var hasAnyContent = !string.IsNullOrWhiteSpace(name)
+                        || !string.IsNullOrWhiteSpace(genderText)
+                        || !string.IsNullOrWhiteSpace(categoryText)
+                        || !string.IsNullOrWhiteSpace(contactName)
+                        || !string.IsNullOrWhiteSpace(contactPhone)
+                        || !string.IsNullOrWhiteSpace(remark)
+                        || !string.IsNullOrWhiteSpace(GetCellText(birthDateCell));
+
+                    // Rows whose seven cells are all blank are skipped silently and are not
+                    // counted as failures.
+                    if (!hasAnyContent)
+                    {
+                        continue;
+                    }
+
+                    // The checks run in a fixed order, and only the first failure is reported
+                    // for each row.
+                    if (string.IsNullOrWhiteSpace(name))
+                    {
+                        // rowIndex is zero-based while spreadsheet rows are numbered from 1,
+                        // so index 1 is reported as row 2.
+                        failedMessages.Add("第 " + (rowIndex + 1) + " 行：姓名不能为空。");
+                        continue;
+                    }
+
+                    if (!TryParseGender(genderText, out var gender))
+                    {
+                        failedMessages.Add("第 " + (rowIndex + 1) + " 行：性别仅支持 男/女。");
+                        continue;
+                    }
+
+                    if (!TryParseBirthDate(birthDateCell, out var birthDate))
+                    {
+                        failedMessages.Add("第 " + (rowIndex + 1) + " 行：出生日期格式无效。");
+                        continue;
+                    }
+
+                    if (!TryParseCategory(categoryText, out var category))
+                    {
+                        failedMessages.Add("第 " + (rowIndex + 1) + " 行：类别无效，请使用模板中的类别文本。");
+                        continue;
+                    }
+
+                    // Imported rows always use the logged-in user's organization and start as
+                    // in training, whatever the editor controls show.
+                    var entity = new ChildProfile
+                    {
+                        OrgId = fixedOrgId,
+                        IsInTraining = true,
+                        ChildName = name,
+                        Gender = gender,
+                        BirthDate = birthDate.Date,
+                        CategoryCode = category,
+                        ContactName = contactName,
+                        ContactPhone = contactPhone,
+                        Remark = remark
+                    };
+
+                    // Each row is created on its own. Rows that succeeded stay saved even when
+                    // later rows fail.
+                    var result = _service.Create(AppSession.CurrentUser, entity);
+                    if (result.Success)
+                    {
+                        successCount++;
+                    }
+                    else
+                    {
+                        failedMessages.Add("第 " + (rowIndex + 1) + " 行：" + result.Message);
+                    }
+                }
+            }
+
+            return true;
         }
 
         /// <summary>
