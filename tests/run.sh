@@ -10,4 +10,5 @@ trap 'stop_stand_ins; rm -rf "$work"' EXIT
 port=${SQL_STAND_IN_PORT:-14331}
 sed -i "s/127\.0\.0\.1,[0-9]*;/127.0.0.1,$port;/" tests/SensoryProfileAssessment.Tests/bin/Debug/net48/SensoryProfileAssessment.Tests.dll.config
 start_stand_ins "$port" "$work/test.db"
-dotnet test tests/SensoryProfileAssessment.Tests --no-build
+# Under Xvfb: a test creates a form, and Mono's Windows Forms needs an X display for that.
+xvfb-run -a dotnet test tests/SensoryProfileAssessment.Tests --no-build
