@@ -230,6 +230,7 @@ namespace SensoryProfileAssessment.BLL.Services
             {
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "simhei.ttf"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "simfang.ttf"),
+                "/usr/share/fonts/truetype/arphic-gbsn00lp/gbsn00lp.ttf",
                 "/usr/share/fonts/truetype/droid/DroidSansFallbackFull.ttf"
             };
 
