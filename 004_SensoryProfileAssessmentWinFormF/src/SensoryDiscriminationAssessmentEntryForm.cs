@@ -160,6 +160,9 @@ namespace SensoryProfileAssessment.WinForm.Forms
             {
                 Dock = DockStyle.Fill,
                 Multiline = true,
+                // Under Mono the box takes this size back when its handle is created, so without
+                // it the docked result shows a single line until the next layout.
+                Size = new Size(432, 570),
                 ScrollBars = ScrollBars.Vertical,
                 ReadOnly = true,
                 BackColor = Color.White

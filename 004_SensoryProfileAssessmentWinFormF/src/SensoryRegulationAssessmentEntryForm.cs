@@ -217,6 +217,9 @@ namespace SensoryProfileAssessment.WinForm.Forms
             _txtResult = new TextBox();
             _txtResult.Dock = DockStyle.Fill;
             _txtResult.Multiline = true;
+            // Under Mono the box takes this size back when its handle is created, so without it
+            // the docked result shows a single line until the next layout.
+            _txtResult.Size = new Size(432, 570);
             _txtResult.ScrollBars = ScrollBars.Vertical;
             _txtResult.ReadOnly = true;
             _txtResult.BackColor = Color.White;
