@@ -69,7 +69,8 @@ namespace SensoryProfileAssessment.WinForm.Forms
         /// <summary>
         /// Role rules follow the forms and services: organisations and the four template screens
         /// are for the super administrator only (their constructors refuse anyone else), assessor
-        /// accounts for both administrator roles, children, password and about for everyone.
+        /// accounts for both administrator roles, children, evaluations, password and about for
+        /// everyone.
         /// </summary>
         private void BuildButtons()
         {
@@ -77,7 +78,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
             AddButton("机构管理", UiStyleHelper.IconNew(), user.IsSuperAdmin, () => new OrganizationManagementForm());
             AddButton("评估人员管理", UiStyleHelper.IconChild(), user.IsSuperAdmin || user.IsOrgAdmin, () => new AssessorUserManagementForm());
             AddButton("儿童信息管理", UiStyleHelper.IconChild(), true, () => new ChildProfileManagementForm());
-            // 评测管理 (EvaluationManagementForm) takes the next place here, for every role.
+            AddButton("评测管理", UiStyleHelper.IconEval(), true, () => new EvaluationManagementForm());
             AddButton("问卷题目管理", UiStyleHelper.IconEval(), user.IsSuperAdmin, () => new SensoryQuestionnaireManagementForm());
             AddButton("姿势模板管理", UiStyleHelper.IconEval(), user.IsSuperAdmin, () => new PostureTemplateManagementForm());
             AddButton("动作运用模板管理", UiStyleHelper.IconEval(), user.IsSuperAdmin, () => new DyspraxiaTemplateManagementForm());
