@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using SensoryProfileAssessment.BLL.Services;
+using SensoryProfileAssessment.DAL.Infrastructure;
 using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.Model.Enums;
 using Xunit;
@@ -41,9 +43,11 @@ namespace SensoryProfileAssessment.Tests
 
             var alertness = new AlertnessAssessmentService();
             var first = alertness.GetQuestions(assessor, evaluation.EvalId).Data.First();
-            alertness.SaveDraft(assessor, evaluation.EvalId, new[] { new AlertnessAnswerItem { QuestionId = first.Id, AnswerValue = 2 } }.ToList(), "WINFORM");
+            Assert.True(alertness.SaveDraft(assessor, evaluation.EvalId, new[] { new AlertnessAnswerItem { QuestionId = first.Id, AnswerValue = 2 } }.ToList(), "WINFORM").Success);
             Assert.True(service.Delete(assessor, evaluation.EvalId).Success);
             Assert.Equal(0, service.GetPagedList(assessor, null, 0, null, null, 1, 20, null, false).TotalCount);
+            Assert.Equal(0, Convert.ToInt32(SqlDbHelper.ExecuteScalar("SELECT COUNT(1) FROM dbo.AlertnessAssessmentAnswer WHERE EvalId = @EvalId",
+                new SqlParameter("@EvalId", evaluation.EvalId))));
         }
 
         [Fact]
