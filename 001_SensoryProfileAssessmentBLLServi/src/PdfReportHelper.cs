@@ -249,7 +249,7 @@ namespace SensoryProfileAssessment.BLL.Services
                     string path = Candidates.FirstOrDefault(File.Exists);
                     if (path == null)
                     {
-                        throw new InvalidOperationException("未找到可用的中文字体（黑体、仿宋或 Droid Sans Fallback），无法生成 PDF 报告。");
+                        throw new InvalidOperationException("未找到可用的中文字体（黑体、仿宋、AR PL SungtiL GB 或 Droid Sans Fallback），无法生成 PDF 报告。");
                     }
 
                     _fontData = File.ReadAllBytes(path);
