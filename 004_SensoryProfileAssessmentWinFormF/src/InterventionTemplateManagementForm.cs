@@ -138,9 +138,9 @@ namespace SensoryProfileAssessment.WinForm.Forms
             right.Controls.Add(form);
             right.Controls.Add(actions);
 
-            Controls.Add(pageTitleBar);
             Controls.Add(right);
             Controls.Add(left);
+            Controls.Add(pageTitleBar);
         }
 
         private static Panel CreatePageTitleBar(string title)

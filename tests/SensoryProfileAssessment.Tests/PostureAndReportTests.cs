@@ -3,11 +3,14 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using SensoryProfileAssessment.BLL.Services;
 using SensoryProfileAssessment.DAL.Infrastructure;
 using SensoryProfileAssessment.DAL.Repositories;
 using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.Model.Enums;
+using SensoryProfileAssessment.WinForm.Forms;
+using SensoryProfileAssessment.WinForm.Session;
 using Xunit;
 
 namespace SensoryProfileAssessment.Tests
@@ -129,6 +132,17 @@ namespace SensoryProfileAssessment.Tests
             Assert.Equal(new[] { true, false }, versions.Select(t => t.IsActive));
             Assert.Equal("改后的训练内容", versions[0].TemplateContent);
             Assert.Equal(next.Data, new InterventionTemplateRepository().GetActiveTemplates("Posture", "Borderline", null, new List<string> { code }).Single().TemplateId);
+        }
+
+        [Fact]
+        public void InterventionTemplateForm_TitleBarLiesAboveBothPanels()
+        {
+            AppSession.CurrentUser = TestData.SuperAdmin();
+            using (var form = new InterventionTemplateManagementForm())
+            {
+                var titleBar = form.Controls.Cast<Control>().Single(c => c.Dock == DockStyle.Top);
+                Assert.All(form.Controls.Cast<Control>().Where(c => c != titleBar), c => Assert.True(c.Top >= titleBar.Bottom, c.Dock + " panel at " + c.Top));
+            }
         }
     }
 }
