@@ -182,6 +182,7 @@ namespace SensoryProfileAssessment.DAL.Repositories
                 parameters.Add(new SqlParameter("@InputSource", normalizedInputSource));
             }
 
+            sql.AppendLine("SET XACT_ABORT ON; BEGIN TRAN;");
             sql.AppendLine("DELETE FROM dbo.AlertnessAssessmentAnswer WHERE EvalId = @EvalId;");
 
             // Each answer gets its own numbered parameters, for example @QuestionId0 and
@@ -205,6 +206,7 @@ VALUES(@EvalId, @QuestionId{i}, @AnswerValue{i}, GETDATE());");
                 parameters.Add(new SqlParameter("@AnswerValue" + i, item.AnswerValue));
             }
 
+            sql.AppendLine("COMMIT TRAN;");
             SqlDbHelper.ExecuteNonQuery(sql.ToString(), parameters.ToArray());
         }
 
@@ -224,12 +226,12 @@ BEGIN
 END
 ELSE
 BEGIN
-    SELECT CASE WHEN EXISTS (
+    EXEC sp_executesql N'SELECT CASE WHEN EXISTS (
         SELECT 1
         FROM dbo.AlertnessAssessmentAnswer
         WHERE EvalId = @EvalId
-          AND ISNULL(InputSource, 'WEB') <> 'PARENT'
-    ) THEN 1 ELSE 0 END;
+          AND ISNULL(InputSource, ''WEB'') <> ''PARENT''
+    ) THEN 1 ELSE 0 END;', N'@EvalId BIGINT', @EvalId = @EvalId;
 END",
                 new SqlParameter("@EvalId", evalId));
 
@@ -336,8 +338,8 @@ END",
                                  INNER JOIN dbo.AlertnessInterventionTemplateItem ti ON ti.TemplateId = t.TemplateId
                                  WHERE t.DominantType = @DominantType
                                    AND t.IsActive = 1
-                                   AND t.VersionNo = (
-                                       SELECT TOP 1 VersionNo
+                                   AND t.TemplateId = (
+                                       SELECT TOP 1 TemplateId
                                        FROM dbo.AlertnessInterventionTemplate
                                        WHERE DominantType = @DominantType AND IsActive = 1
                                        ORDER BY VersionNo DESC, TemplateId DESC)

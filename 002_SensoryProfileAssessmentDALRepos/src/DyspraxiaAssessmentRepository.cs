@@ -61,6 +61,7 @@ namespace SensoryProfileAssessment.DAL.Repositories
 
       // The delete must come before the inserts in the batch, or the new rows would be removed
       // along with the old ones.
+      sb.AppendLine("SET XACT_ABORT ON; BEGIN TRAN;");
       sb.AppendLine("DELETE FROM dbo.DyspraxiaAssessmentAnswer WHERE EvalId = @EvalId;");
 
       for (int i = 0; i < list.Count; i++)
@@ -84,6 +85,7 @@ VALUES(@EvalId, @ModuleCode{0}, @Score{0}, @Remark{0}, GETDATE());", i));
         paras.Add(new SqlParameter("@Remark" + i, (object)item.Remark ?? DBNull.Value));
       }
 
+      sb.AppendLine("COMMIT TRAN;");
       SqlDbHelper.ExecuteNonQuery(sb.ToString(), paras.ToArray());
     }
 

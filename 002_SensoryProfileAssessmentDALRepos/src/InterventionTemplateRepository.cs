@@ -96,7 +96,7 @@ namespace SensoryProfileAssessment.DAL.Repositories
                 new SqlParameter("@AgeGroup", (object)entity.AgeGroup ?? DBNull.Value),
                 new SqlParameter("@DimensionCode", entity.DimensionCode),
                 new SqlParameter("@TemplateTitle", entity.TemplateTitle),
-                new SqlParameter("@TemplateContent", entity.TemplateContent),
+                new SqlParameter("@TemplateContent", (object)entity.TemplateContent ?? DBNull.Value),
                 new SqlParameter("@VersionNo", entity.VersionNo),
                 new SqlParameter("@IsActive", entity.IsActive));
 
@@ -121,7 +121,7 @@ namespace SensoryProfileAssessment.DAL.Repositories
             return SqlDbHelper.ExecuteNonQuery(sql,
                 new SqlParameter("@TemplateId", entity.TemplateId),
                 new SqlParameter("@TemplateTitle", entity.TemplateTitle),
-                new SqlParameter("@TemplateContent", entity.TemplateContent),
+                new SqlParameter("@TemplateContent", (object)entity.TemplateContent ?? DBNull.Value),
                 new SqlParameter("@IsActive", entity.IsActive));
         }
 

@@ -58,6 +58,7 @@ namespace SensoryProfileAssessment.DAL.Repositories
         new SqlParameter("@InputSource", normalizedInputSource)
       };
 
+      sb.AppendLine("SET XACT_ABORT ON; BEGIN TRAN;");
       sb.AppendLine("DELETE FROM dbo.PostureAssessmentAnswer WHERE EvalId = @EvalId;");
       for (int i = 0; i < list.Count; i++)
       {
@@ -67,6 +68,7 @@ namespace SensoryProfileAssessment.DAL.Repositories
         paras.AddRange(ToParameters(list[i], AnswerColumns, i.ToString()));
       }
 
+      sb.AppendLine("COMMIT TRAN;");
       SqlDbHelper.ExecuteNonQuery(sb.ToString(), paras.ToArray());
     }
 

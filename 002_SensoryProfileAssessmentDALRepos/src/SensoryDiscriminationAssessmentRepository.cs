@@ -176,6 +176,7 @@ namespace SensoryProfileAssessment.DAL.Repositories
                 parameters.Add(new SqlParameter("@InputSource", normalizedInputSource));
             }
 
+            sb.AppendLine("SET XACT_ABORT ON; BEGIN TRAN;");
             sb.AppendLine("DELETE FROM dbo.SensoryDiscriminationAnswer WHERE EvalId = @EvalId;");
 
             // Each row gets its own numbered parameters, such as @QuestionId0 and @QuestionId1, so
@@ -203,6 +204,7 @@ VALUES(@EvalId, @QuestionId{i}, @ObserveMode{i}, @AnswerValue{i}, GETDATE());");
                 parameters.Add(new SqlParameter("@AnswerValue" + i, item.AnswerValue));
             }
 
+            sb.AppendLine("COMMIT TRAN;");
             SqlDbHelper.ExecuteNonQuery(sb.ToString(), parameters.ToArray());
         }
 
@@ -222,12 +224,12 @@ BEGIN
 END
 ELSE
 BEGIN
-    SELECT CASE WHEN EXISTS (
+    EXEC sp_executesql N'SELECT CASE WHEN EXISTS (
         SELECT 1
         FROM dbo.SensoryDiscriminationAnswer
         WHERE EvalId = @EvalId
-          AND ISNULL(InputSource, 'WEB') <> 'PARENT'
-    ) THEN 1 ELSE 0 END;
+          AND ISNULL(InputSource, ''WEB'') <> ''PARENT''
+    ) THEN 1 ELSE 0 END;', N'@EvalId BIGINT', @EvalId = @EvalId;
 END";
             var obj = SqlDbHelper.ExecuteScalar(sql, new SqlParameter("@EvalId", evalId));
             // A null scalar is read as 0 (false), never as an exception.

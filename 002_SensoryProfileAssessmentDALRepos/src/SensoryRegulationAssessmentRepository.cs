@@ -187,6 +187,7 @@ namespace SensoryProfileAssessment.DAL.Repositories
             {
                 parameters.Add(new SqlParameter("@InputSource", normalizedSource));
             }
+            sbSql.AppendLine("SET XACT_ABORT ON; BEGIN TRAN;");
             sbSql.AppendLine("DELETE FROM dbo.SensoryRegulationAnswer WHERE EvalId = @EvalId;");
             // Each answer gets its own numbered parameter names, for example @QuestionId0 and
             // @AnswerValue0 for the first, so every name in the batch is unique.
@@ -207,6 +208,7 @@ VALUES(@EvalId, @QuestionId{i}, @AnswerValue{i}, GETDATE());");
                 parameters.Add(new SqlParameter("@AnswerValue" + i, item.AnswerValue));
             }
 
+            sbSql.AppendLine("COMMIT TRAN;");
             SqlDbHelper.ExecuteNonQuery(sbSql.ToString(), parameters.ToArray());
         }
 
@@ -225,12 +227,12 @@ BEGIN
 END
 ELSE
 BEGIN
-    SELECT CASE WHEN EXISTS (
+    EXEC sp_executesql N'SELECT CASE WHEN EXISTS (
         SELECT 1
         FROM dbo.SensoryRegulationAnswer
         WHERE EvalId = @EvalId
-          AND ISNULL(InputSource, 'WEB') <> 'PARENT'
-    ) THEN 1 ELSE 0 END;
+          AND ISNULL(InputSource, ''WEB'') <> ''PARENT''
+    ) THEN 1 ELSE 0 END;', N'@EvalId BIGINT', @EvalId = @EvalId;
 END";
             var value = SqlDbHelper.ExecuteScalar(sql, new SqlParameter("@EvalId", evalId));
             return Convert.ToInt32(value ?? 0) == 1;

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using SensoryProfileAssessment.BLL.Services;
 using SensoryProfileAssessment.DAL.Infrastructure;
+using SensoryProfileAssessment.DAL.Repositories;
 using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.Model.Enums;
 using Xunit;
@@ -68,6 +69,9 @@ namespace SensoryProfileAssessment.Tests
             Assert.Equal(answers.Take(5).Select(a => a.QuestionId + ":" + a.AnswerValue).OrderBy(x => x),
                 service.GetAnswers(assessor, evaluation.EvalId).Data.Select(a => a.QuestionId + ":" + a.AnswerValue).OrderBy(x => x));
             Assert.Equal("DRAFT", EntryStatus(assessor, evaluation.EvalId));
+            var unknown = new AlertnessAnswerItem { QuestionId = int.MaxValue, AnswerValue = 1 };
+            Assert.Throws<SqlException>(() => service.SaveDraft(assessor, evaluation.EvalId, answers.Take(2).Concat(new[] { unknown }).ToList(), "WINFORM"));
+            Assert.Equal(5, service.GetAnswers(assessor, evaluation.EvalId).Data.Count);
 
             Assert.Equal("20 道题必须全部作答。", service.Submit(assessor, evaluation.EvalId, answers.Skip(1).ToList(), "WINFORM").Message);
             var submitted = service.Submit(assessor, evaluation.EvalId, answers, "WINFORM");
@@ -101,6 +105,10 @@ namespace SensoryProfileAssessment.Tests
             Assert.True(service.SaveDraft(assessor, evaluation.EvalId, answers.Take(3).ToList(), "WINFORM").Success);
             Assert.Equal(3, service.GetAnswers(assessor, evaluation.EvalId).Data.Count);
             Assert.Equal("DRAFT", EntryStatus(assessor, evaluation.EvalId));
+            // A draft with an unknown item fails as a whole and keeps the saved answers.
+            var unknown = new SensoryRegulationAnswerItem { QuestionId = int.MaxValue, AnswerValue = 1 };
+            Assert.Throws<SqlException>(() => service.SaveDraft(assessor, evaluation.EvalId, answers.Take(2).Concat(new[] { unknown }).ToList(), "WINFORM"));
+            Assert.Equal(3, service.GetAnswers(assessor, evaluation.EvalId).Data.Count);
 
             Assert.True(service.Submit(assessor, evaluation.EvalId, answers, "WINFORM").Success);
             var result = service.GetResult(assessor, evaluation.EvalId).Data;
@@ -127,6 +135,9 @@ namespace SensoryProfileAssessment.Tests
             var answers = questions.Select(q => new SensoryDiscriminationAnswerItem { QuestionId = q.QuestionId, ItemCode = q.ItemCode, ObserveMode = "V", AnswerValue = score[q.ItemCode[0]] }).ToList();
             Assert.True(service.SaveDraft(assessor, evaluation.EvalId, answers.Take(4).ToList(), "WINFORM").Success);
             Assert.Equal(4, service.GetAnswers(assessor, evaluation.EvalId).Data.Count);
+            var unknown = new SensoryDiscriminationAnswerItem { QuestionId = int.MaxValue, ObserveMode = "V", AnswerValue = 1 };
+            Assert.Throws<SqlException>(() => service.SaveDraft(assessor, evaluation.EvalId, answers.Take(2).Concat(new[] { unknown }).ToList(), "WINFORM"));
+            Assert.Equal(4, service.GetAnswers(assessor, evaluation.EvalId).Data.Count);
 
             Assert.True(service.Submit(assessor, evaluation.EvalId, answers, "WINFORM").Success);
             var result = service.GetResult(assessor, evaluation.EvalId).Data;
@@ -138,6 +149,19 @@ namespace SensoryProfileAssessment.Tests
             Assert.Equal("SUBMITTED", EntryStatus(assessor, evaluation.EvalId));
 
             AssertPdfNamesChild(service.ExportReport(assessor, evaluation.EvalId, TempPdf()), evaluation.ChildName);
+        }
+
+        [Fact]
+        public void AlertnessInterventionItems_ComeFromOneTemplateWhenVersionsTie()
+        {
+            string type = TestData.Unique("T");
+            SqlDbHelper.ExecuteNonQuery(@"INSERT INTO dbo.AlertnessInterventionTemplate(DominantType, VersionNo, IsActive) VALUES(@Type, 2, 1);
+INSERT INTO dbo.AlertnessInterventionTemplateItem(TemplateId, SortNo, Content) VALUES(SCOPE_IDENTITY(), 1, N'甲');
+INSERT INTO dbo.AlertnessInterventionTemplate(DominantType, VersionNo, IsActive) VALUES(@Type, 2, 1);
+INSERT INTO dbo.AlertnessInterventionTemplateItem(TemplateId, SortNo, Content) VALUES(SCOPE_IDENTITY(), 1, N'乙');", new SqlParameter("@Type", type));
+
+            // The larger TemplateId wins the tie.
+            Assert.Equal(new[] { "乙" }, new AlertnessAssessmentRepository().GetInterventionTemplateItems(type).Select(i => i.Content));
         }
 
         private static string EntryStatus(CurrentUserContext user, long evalId)

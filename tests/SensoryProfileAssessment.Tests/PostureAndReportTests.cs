@@ -106,6 +106,23 @@ namespace SensoryProfileAssessment.Tests
         }
 
         [Fact]
+        public void DyspraxiaAnswers_FailedSaveKeepsTheSavedAnswers()
+        {
+            var assessor = TestData.CreateAssessor(TestData.CreateOrganization(1));
+            var eval = TestData.CreateEvaluation(assessor, TestData.CreateChild(assessor, new DateTime(2019, 6, 1)), EvalType.PraxisDisorderAssessment);
+            var repository = new DyspraxiaAssessmentRepository();
+            repository.SaveAnswers(eval.EvalId, new List<DyspraxiaAssessmentAnswerItem> { new DyspraxiaAssessmentAnswerItem { ModuleCode = "IDEATION", Score = 3 } });
+
+            // The second module code is longer than the column allows.
+            Assert.Throws<SqlException>(() => repository.SaveAnswers(eval.EvalId, new List<DyspraxiaAssessmentAnswerItem>
+            {
+                new DyspraxiaAssessmentAnswerItem { ModuleCode = "PLANNING", Score = 2 },
+                new DyspraxiaAssessmentAnswerItem { ModuleCode = new string('M', 21), Score = 1 }
+            }));
+            Assert.Equal(new[] { "IDEATION" }, repository.GetAnswers(eval.EvalId).Select(a => a.ModuleCode));
+        }
+
+        [Fact]
         public void InterventionTemplate_CreateEditAndNewVersionKeepOneActive()
         {
             var admin = TestData.SuperAdmin();
