@@ -462,9 +462,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 .Select(item => new PostureAssessmentAnswerItem
                 {
                     DimensionCode = NormalizeDimensionCode(item.DimensionCode),
-                    RawScore = IsTimedDimension(item.DimensionCode)
-                        ? item.RawScore
-                        : (item.RawScore < 1 ? 1 : item.RawScore > 5 ? 5 : item.RawScore),
+                    RawScore = item.RawScore,
                     DurationSeconds = item.DurationSeconds,
                     HoldBreathFlag = item.HoldBreathFlag,
                     JointLockFlag = item.JointLockFlag,
@@ -767,6 +765,33 @@ namespace SensoryProfileAssessment.BLL.Services
                 if (seconds >= 45) return 2;
                 if (seconds >= 20) return 3;
                 if (seconds >= 10) return 4;
+                return 5;
+            }
+
+            if (string.Equals(code, "BRD", StringComparison.OrdinalIgnoreCase))
+            {
+                if (ageYears <= 4)
+                {
+                    if (seconds >= 8) return 1;
+                    if (seconds >= 6) return 2;
+                    if (seconds >= 4) return 3;
+                    if (seconds >= 2) return 4;
+                    return 5;
+                }
+
+                if (ageYears <= 6)
+                {
+                    if (seconds >= 12) return 1;
+                    if (seconds >= 9) return 2;
+                    if (seconds >= 6) return 3;
+                    if (seconds >= 3) return 4;
+                    return 5;
+                }
+
+                if (seconds >= 15) return 1;
+                if (seconds >= 12) return 2;
+                if (seconds >= 8) return 3;
+                if (seconds >= 4) return 4;
                 return 5;
             }
 

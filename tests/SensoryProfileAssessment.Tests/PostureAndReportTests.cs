@@ -43,6 +43,8 @@ namespace SensoryProfileAssessment.Tests
             Assert.True(service.SaveDraft(assessor, eval.EvalId, answers.Take(3).ToList(), PostureAssessmentService.InputSourceWinForm).Success);
             Assert.Equal(new[] { "EMT", "OM", "PS" }, service.GetAnswers(assessor, eval.EvalId).Data.Select(a => a.DimensionCode));
             Assert.Contains("9 个录入项", service.Submit(assessor, eval.EvalId, answers.Take(8).ToList()).Message);
+            var unanswered = answers.Skip(1).Prepend(new PostureAssessmentAnswerItem { DimensionCode = "EMT" }).ToList();
+            Assert.Equal("维度分值必须在 1 到 5 之间。", service.Submit(assessor, eval.EvalId, unanswered).Message);
             Assert.False(service.HasResult(eval.EvalId));
 
             var submitted = service.Submit(assessor, eval.EvalId, answers, PostureAssessmentService.InputSourceWinForm);
@@ -64,6 +66,11 @@ namespace SensoryProfileAssessment.Tests
             var exported = service.ExportReport(assessor, eval.EvalId, pdf);
             Assert.True(exported.Success, exported.Message);
             Assert.Contains(result.ChildName, TestData.PdfText(exported.Data));
+
+            // One dimension at 2 and the other five at 1 is normal.
+            answers[3] = new PostureAssessmentAnswerItem { DimensionCode = "PE", DurationSeconds = 25 };
+            answers[7].DurationSeconds = 12;
+            Assert.Equal("正常", service.Submit(assessor, eval.EvalId, answers).Data.OverallLevel);
         }
 
         [Fact]
@@ -74,6 +81,18 @@ namespace SensoryProfileAssessment.Tests
             Assert.Equal(2, service.PreviewTimedScore("SF", 25, now.AddYears(-5), now));   // 5-6: 20-30 s
             Assert.Equal(3, service.PreviewTimedScore("SF", 25, now.AddYears(-7), now));   // 6+: 20-45 s
             Assert.Equal(0, service.PreviewTimedScore("EMT", 25, now.AddYears(-7), now));
+            // Without timed rules for BRD the built-in steps give the same scores.
+            SqlDbHelper.ExecuteNonQuery("UPDATE dbo.PostureScoreRuleTimed SET DimensionCode = 'BRD_OFF' WHERE DimensionCode = 'BRD'");
+            PostureAssessmentService.InvalidateTemplateCache();
+            try
+            {
+                Assert.Equal(2, service.PreviewTimedScore("BRD", 10, now.AddYears(-5), now));   // 5-6: 9-12 steps
+            }
+            finally
+            {
+                SqlDbHelper.ExecuteNonQuery("UPDATE dbo.PostureScoreRuleTimed SET DimensionCode = 'BRD' WHERE DimensionCode = 'BRD_OFF'");
+                PostureAssessmentService.InvalidateTemplateCache();
+            }
             Assert.EndsWith("计时保持秒数。", service.GetDimensionEvalMethod("pe"));
             Assert.Equal("5分：无保护性反应，无法维持平衡", service.GetNonTimedScoreOptions("BRR").Last());
         }
