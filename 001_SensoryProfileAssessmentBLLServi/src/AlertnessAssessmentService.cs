@@ -277,9 +277,9 @@ namespace SensoryProfileAssessment.BLL.Services
                 var assessorName = ResolveAssessorName(eval);
                 var organizationName = "机构名称";
                 var evalTime = eval == null ? DateTime.Now : eval.EvalTime;
-                if (currentUser.OrgId > 0)
+                if (eval != null && eval.OrgId > 0)
                 {
-                    var organization = _organizationRepository.GetById(currentUser.OrgId);
+                    var organization = _organizationRepository.GetById(eval.OrgId);
                     if (organization != null && !string.IsNullOrWhiteSpace(organization.OrgName))
                     {
                         organizationName = organization.OrgName.Trim();

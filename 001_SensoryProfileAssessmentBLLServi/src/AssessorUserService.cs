@@ -75,7 +75,10 @@ namespace SensoryProfileAssessment.BLL.Services
 
         public OperationResult Update(CurrentUserContext currentUser, AssessorUser entity)
         {
-            if (!CanManage(currentUser, entity))
+            // The stored record is checked as well as the incoming entity, so an org admin cannot
+            // overwrite another organization's user or an admin by submitting its id.
+            if (!CanManage(currentUser, entity)
+                || (entity.UserId > 0 && !CanManage(currentUser, _repository.GetById(entity.UserId))))
             {
                 return OperationResult.Fail("当前角色无权编辑该人员。");
             }

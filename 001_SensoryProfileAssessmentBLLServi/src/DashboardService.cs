@@ -28,7 +28,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 OrgName = org == null ? "-" : org.OrgName,
                 AuthQuota = org == null ? 0 : org.AuthQuota,
                 OrgEvalCount = currentUser.IsSuperAdmin
-                    ? _evaluationRepository.CountByOrg(currentUser.OrgId)
+                    ? _evaluationRepository.GetByOrg(currentUser.OrgId, true).Count
                     : _evaluationRepository.CountByOrg(currentUser.OrgId),
                 UserEvalCount = user == null ? 0 : user.EvalTotalCount,
                 PermissionText = GetPermissionText(currentUser.Role),

@@ -252,7 +252,7 @@ namespace SensoryProfileAssessment.BLL.Services
             }
 
             entity.OrgId = current.OrgId;
-            entity.ManagerUserId = currentUser.UserId;
+            entity.ManagerUserId = current.ManagerUserId;
             if (_repository.Update(entity) <= 0)
             {
                 return OperationResult.Fail("评估更新失败。");

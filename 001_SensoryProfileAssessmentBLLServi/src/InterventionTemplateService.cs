@@ -35,12 +35,12 @@ namespace SensoryProfileAssessment.BLL.Services
                 return OperationResult<long>.Fail("仅超级管理员可管理模板。");
             }
 
-            string validation = ValidateTemplate(template);
-            if (!string.IsNullOrWhiteSpace(validation))
+            if (template != null)
             {
                 NormalizeTemplate(template);
             }
 
+            string validation = ValidateTemplate(template);
             if (!string.IsNullOrWhiteSpace(validation))
             {
                 return OperationResult<long>.Fail(validation);

@@ -101,11 +101,17 @@ namespace SensoryProfileAssessment.BLL.Services
                 return OperationResult.Fail("机构名称不能为空。");
             }
 
+            if (entity.AuthQuota < 0)
+            {
+                return OperationResult.Fail("授权数不能小于 0。");
+            }
+
             if (_repository.ExistsByName(entity.OrgName.Trim(), entity.OrgId))
             {
                 return OperationResult.Fail("机构名称已存在。");
             }
 
+            entity.OrgName = entity.OrgName.Trim();
             if (_repository.Update(entity) <= 0)
             {
                 return OperationResult.Fail("机构更新失败。");

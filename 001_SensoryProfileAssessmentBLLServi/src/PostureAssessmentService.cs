@@ -241,7 +241,7 @@ namespace SensoryProfileAssessment.BLL.Services
 
             try
             {
-                string organizationName = ResolveOrgName(currentUser);
+                string organizationName = ResolveOrgName(evaluation);
                 string assessorName = ResolveAssessorName(evaluation);
                 ChildProfile childProfile = evaluation == null ? null : _childRepository.GetById(evaluation.ChildId);
                 Dictionary<string, decimal> scoreByCode = GetScoreByCode(report);
@@ -1421,14 +1421,14 @@ namespace SensoryProfileAssessment.BLL.Services
         }
 
 
-        private string ResolveOrgName(CurrentUserContext currentUser)
+        private string ResolveOrgName(EvaluationRecord evaluation)
         {
-            if (currentUser == null || currentUser.OrgId <= 0)
+            if (evaluation == null || evaluation.OrgId <= 0)
             {
                 return "机构名称";
             }
 
-            Organization organization = _organizationRepository.GetById(currentUser.OrgId);
+            Organization organization = _organizationRepository.GetById(evaluation.OrgId);
             if (organization != null && !string.IsNullOrWhiteSpace(organization.OrgName))
             {
                 return organization.OrgName.Trim();

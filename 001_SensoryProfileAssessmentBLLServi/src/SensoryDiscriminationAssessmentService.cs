@@ -235,7 +235,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 var evaluation = _evaluationRepository.GetById(evalId);
                 var childProfile = evaluation == null ? null : _childRepository.GetById(evaluation.ChildId);
                 var assessorName = ResolveAssessorName(evaluation);
-                var organizationName = ResolveOrgName(currentUser);
+                var organizationName = ResolveOrgName(evaluation);
                 var evalTime = evaluation == null ? DateTime.Now : evaluation.EvalTime;
                 BuildPdfReport(result, savePath, assessorName, organizationName, evalTime, childProfile);
                 _exportLogRepository.Insert(
@@ -736,14 +736,14 @@ namespace SensoryProfileAssessment.BLL.Services
             return "未署名";
         }
 
-        private string ResolveOrgName(CurrentUserContext currentUser)
+        private string ResolveOrgName(EvaluationRecord evaluation)
         {
-            if (currentUser == null || currentUser.OrgId <= 0)
+            if (evaluation == null || evaluation.OrgId <= 0)
             {
                 return "机构名称";
             }
 
-            var org = _organizationRepository.GetById(currentUser.OrgId);
+            var org = _organizationRepository.GetById(evaluation.OrgId);
             if (org != null && !string.IsNullOrWhiteSpace(org.OrgName))
             {
                 return org.OrgName.Trim();

@@ -30,7 +30,34 @@ namespace SensoryProfileAssessment.BLL.Services
                 return new List<SensoryDiscriminationQuestion>();
             }
 
-            // 按所属维度排序
+            var pools = BuildDimensionPools(ordered);
+            if (HasCompletePools(pools))
+            {
+                // 按测评ID选取固定顺序：代码为维度字母加该维度内的序号（从 1 开始）
+                var result = new List<SensoryDiscriminationQuestion>();
+                var used = new HashSet<int>();
+                foreach (var code in SelectForm(evalId))
+                {
+                    var question = pools[code.Substring(0, 1)][int.Parse(code.Substring(1)) - 1];
+                    if (used.Add(question.QuestionId))
+                    {
+                        result.Add(question);
+                    }
+                }
+
+                // 维度题数多于 5 时，其余题目按原顺序排在固定序列之后
+                foreach (var question in ordered)
+                {
+                    if (used.Add(question.QuestionId))
+                    {
+                        result.Add(question);
+                    }
+                }
+
+                return Resequence(result);
+            }
+
+            // 题目不足以填满固定顺序时，按所属维度排序
             return Resequence(ordered
                 .OrderBy(q => GetDimensionRank(ResolveDimensionKey(q)))
                 .ThenBy(q => q.SortOrder)

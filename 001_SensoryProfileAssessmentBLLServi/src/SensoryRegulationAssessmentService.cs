@@ -245,7 +245,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 var evaluation = _evaluationRepository.GetById(evalId);
                 var childProfile = evaluation == null ? null : _childRepository.GetById(evaluation.ChildId);
                 var assessorName = ResolveAssessorName(evaluation);
-                var organizationName = ResolveOrgName(currentUser);
+                var organizationName = ResolveOrgName(evaluation);
                 var evalTime = evaluation == null ? DateTime.Now : evaluation.EvalTime;
                 BuildPdfReport(data, filePath, assessorName, organizationName, evalTime, childProfile, GetReportInterventionSections(data));
                 _exportLogRepository.Insert(evalId, "SENSORY_REGULATION_PDF", filePath, currentUser.UserId);
@@ -919,14 +919,14 @@ namespace SensoryProfileAssessment.BLL.Services
             return "未署名";
         }
 
-        private String ResolveOrgName(CurrentUserContext currentUser)
+        private String ResolveOrgName(EvaluationRecord evaluation)
         {
-            if (currentUser == null || currentUser.OrgId <= 0)
+            if (evaluation == null || evaluation.OrgId <= 0)
             {
                 return "机构名称";
             }
 
-            var organization = _organizationRepository.GetById(currentUser.OrgId);
+            var organization = _organizationRepository.GetById(evaluation.OrgId);
             if (organization != null && !String.IsNullOrWhiteSpace(organization.OrgName))
             {
                 return organization.OrgName.Trim();

@@ -19,9 +19,9 @@ namespace SensoryProfileAssessment.BLL.Services
         };
 
         /// <summary>
-        /// Returns copies renumbered from 1, grouped A1, A2, B1, B2, C1 and then unknown
-        /// categories; evalId does not affect the result here. A null or empty source gives an
-        /// empty list.
+        /// Returns copies renumbered from 1, in the fixed form that evalId selects, or grouped A1,
+        /// A2, B1, B2, C1 and then unknown categories when a category has fewer than five items.
+        /// A null or empty source gives an empty list.
         /// </summary>
         public static List<SensoryRegulationQuestion> BuildFixedOrder(
             List<SensoryRegulationQuestion> source,
@@ -38,7 +38,38 @@ namespace SensoryProfileAssessment.BLL.Services
                 return new List<SensoryRegulationQuestion>();
             }
 
-            // OrderBy is stable, so within a category the SortOrder, QuestionId order is kept.
+            var pools = BuildTypePools(questions);
+            if (HasCompletePools(pools))
+            {
+                // A code such as "B2-3" names the category and a 1-based position in its pool.
+                var ordered = new List<SensoryRegulationQuestion>();
+                var used = new HashSet<int>();
+                foreach (var code in SelectForm(evalId))
+                {
+                    var parts = code.Split('-');
+                    var question = pools[parts[0]][int.Parse(parts[1]) - 1];
+                    if (used.Add(question.QuestionId))
+                    {
+                        ordered.Add(question);
+                    }
+                }
+
+                // Items beyond the fifth of a category, and unknown categories, follow the form
+                // in their sorted order.
+                foreach (var question in questions)
+                {
+                    if (used.Add(question.QuestionId))
+                    {
+                        ordered.Add(question);
+                    }
+                }
+
+                return Resequence(ordered);
+            }
+
+            // Without five items in every category the forms cannot be filled, so the items are
+            // grouped by category instead. OrderBy is stable, so within a category the
+            // SortOrder, QuestionId order is kept.
             return Resequence(
                 questions.OrderBy(q => GetTypeRank(q.TypeCode))
                     .ThenBy(q => q.SortOrder)

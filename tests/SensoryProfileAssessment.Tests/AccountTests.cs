@@ -75,6 +75,14 @@ namespace SensoryProfileAssessment.Tests
             Assert.True(service.Update(admin, stored).Success);
             Assert.False(TestData.SignIn(assessor.Mobile, TestData.Password).CanDeleteEval);
 
+            // An org admin cannot take over another organization's user by sending its id.
+            var orgAdmin = TestData.CreateAssessor(orgId, UserRole.OrgAdmin);
+            var other = TestData.CreateAssessor(TestData.CreateOrganization(1));
+            var foreign = service.GetList(admin).Single(u => u.UserId == other.UserId);
+            foreign.OrgId = orgId;
+            Assert.False(service.Update(orgAdmin, foreign).Success);
+            Assert.Equal(other.OrgId, service.GetList(admin).Single(u => u.UserId == other.UserId).OrgId);
+
             Assert.True(service.ResetPassword(admin, assessor.UserId, "NewPass#2026").Success);
             Assert.False(new AuthService().Login(assessor.Mobile, TestData.Password).Success);
             Assert.False(service.Delete(assessor, admin.UserId).Success);

@@ -41,6 +41,12 @@ namespace SensoryProfileAssessment.Tests
             var listed = service.GetPagedList(assessor, null, 0, null, null, 1, 20, "EvalTime", false).Items.Single();
             Assert.Equal("复评", listed.Remark);
 
+            // An org admin's edit leaves the evaluation with the assessor who manages it.
+            var orgAdmin = TestData.CreateAssessor(assessor.OrgId, UserRole.OrgAdmin);
+            evaluation.EvalType = EvalType.AlertnessAssessment;
+            Assert.True(service.Update(orgAdmin, evaluation).Success);
+            Assert.True(service.GetById(assessor, evaluation.EvalId).Success);
+
             var alertness = new AlertnessAssessmentService();
             var first = alertness.GetQuestions(assessor, evaluation.EvalId).Data.First();
             Assert.True(alertness.SaveDraft(assessor, evaluation.EvalId, new[] { new AlertnessAnswerItem { QuestionId = first.Id, AnswerValue = 2 } }.ToList(), "WINFORM").Success);

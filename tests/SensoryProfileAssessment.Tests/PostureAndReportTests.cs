@@ -119,6 +119,8 @@ namespace SensoryProfileAssessment.Tests
             Assert.True(created.Success, created.Message);
             Assert.False(service.Save(TestData.CreateAssessor(TestData.CreateOrganization(1)), template).Success);
             Assert.Equal("模板内容不能为空。", service.Save(admin, new InterventionTemplate { AssessmentType = "Posture", SeverityLevel = "Borderline", DimensionCode = code, TemplateTitle = "空", TemplateContent = " " }).Message);
+            Assert.Equal("模板标题不能为空。", service.Save(admin, new InterventionTemplate { AssessmentType = "Posture", SeverityLevel = "Borderline", DimensionCode = code, TemplateTitle = "\u200B", TemplateContent = "训练内容" }).Message);
+            Assert.Equal("模板数据不能为空。", service.Save(admin, null).Message);
 
             var stored = service.GetList(admin, "Posture").Data.Single(t => t.TemplateId == created.Data);
             Assert.Equal(1, stored.VersionNo);

@@ -67,8 +67,23 @@ namespace SensoryProfileAssessment.Tests
         }
 
         [Fact]
-        public void RegulationAndDiscriminationOrder_GroupByTypeThenSortOrder()
+        public void RegulationAndDiscriminationOrder_FollowTheFormOfTheEvaluationOrGroupByType()
         {
+            var fullRegulation = new[] { "A1", "A2", "B1", "B2", "C1" }.SelectMany((t, k) => Enumerable.Range(1, 5).Select(i => new SensoryRegulationQuestion
+            {
+                QuestionId = k * 5 + i, TypeCode = t, QuestionCode = t + "-" + i, SortOrder = k * 5 + i
+            })).ToList();
+            Assert.Equal(new[] { "B1-1", "A2-1", "B2-1", "A1-1", "C1-1" },
+                SensoryRegulationQuestionOrderPolicy.BuildFixedOrder(fullRegulation, 5).Take(5).Select(q => q.QuestionCode));
+
+            var fullDiscrimination = "TVP".SelectMany((d, k) => Enumerable.Range(1, 5).Select(i => new SensoryDiscriminationQuestion
+            {
+                QuestionId = k * 5 + i, ItemCode = d.ToString() + i, SortOrder = k * 5 + i
+            })).ToList();
+            var form = SensoryDiscriminationQuestionOrderPolicy.BuildFixedOrder(fullDiscrimination, 2);
+            Assert.Equal(new[] { "P1", "T1", "V1", "V2", "P2" }, form.Take(5).Select(q => q.ItemCode));
+            Assert.Equal(15, form.Select(q => q.QuestionId).Distinct().Count());
+
             var regulation = new List<SensoryRegulationQuestion>
             {
                 new SensoryRegulationQuestion { QuestionId = 1, TypeCode = "C1", SortOrder = 1 },

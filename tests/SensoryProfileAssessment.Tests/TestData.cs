@@ -46,13 +46,13 @@ namespace SensoryProfileAssessment.Tests
             return result.Data;
         }
 
-        /// <summary>An assessor of the organisation with every permission, signed in.</summary>
-        public static CurrentUserContext CreateAssessor(long orgId)
+        /// <summary>An assessor (or, given the role, an admin) of the organisation with every permission, signed in.</summary>
+        public static CurrentUserContext CreateAssessor(long orgId, UserRole role = UserRole.Assessor)
         {
             string mobile = UniqueMobile();
             var result = new AssessorUserService().Create(SuperAdmin(), new AssessorUser
             {
-                OrgId = orgId, RealName = Unique("评估员"), Mobile = mobile, RoleCode = UserRole.Assessor,
+                OrgId = orgId, RealName = Unique("评估员"), Mobile = mobile, RoleCode = role,
                 CanCreateEval = true, CanEditEval = true, CanDeleteEval = true, CanViewResult = true, CanExportReport = true, CanCreateParentLink = true
             }, Password);
             Assert.True(result.Success, result.Message);
