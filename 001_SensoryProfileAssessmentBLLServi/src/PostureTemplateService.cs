@@ -123,7 +123,7 @@ namespace SensoryProfileAssessment.BLL.Services
             CurrentUserContext currentUser, int versionNo,
             string dimensionCode, string ageGroup, int scoreValue,
             decimal minSeconds, decimal? maxSeconds,
-            bool minInclusive, bool maxInclusive, string ruleText)
+            bool minInclusive, bool maxInclusive, string thresholdUnit, string ruleText)
         {
             var authCheck = CheckAdmin(currentUser);
             if (!authCheck.Success) return authCheck;
@@ -135,7 +135,7 @@ namespace SensoryProfileAssessment.BLL.Services
 
             _repository.UpdateTimedRule(versionNo,
                 dimensionCode.Trim().ToUpperInvariant(), ageGroup.Trim(), scoreValue,
-                minSeconds, maxSeconds, minInclusive, maxInclusive, ruleText ?? string.Empty);
+                minSeconds, maxSeconds, minInclusive, maxInclusive, thresholdUnit, ruleText ?? string.Empty);
             PostureAssessmentService.InvalidateTemplateCache();
             return OperationResult.Ok("保存成功。");
         }

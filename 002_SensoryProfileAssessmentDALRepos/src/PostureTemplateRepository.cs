@@ -241,13 +241,14 @@ SELECT @NewVersionNo;";
         /// </summary>
         public int UpdateTimedRule(int versionNo, string dimensionCode, string ageGroup, int scoreValue,
                                    decimal minSeconds, decimal? maxSeconds, bool minInclusive,
-                                   bool maxInclusive, string ruleText)
+                                   bool maxInclusive, string thresholdUnit, string ruleText)
         {
             const string sql = @"UPDATE dbo.PostureScoreRuleTimed
                                  SET MinSeconds = @MinSeconds,
                                      MaxSeconds = @MaxSeconds,
                                      MinInclusive = @MinInclusive,
                                      MaxInclusive = @MaxInclusive,
+                                     ThresholdUnit = @ThresholdUnit,
                                      RuleText = @RuleText,
                                      UpdatedAt = GETDATE()
                                  WHERE VersionNo = @VersionNo
@@ -264,6 +265,7 @@ SELECT @NewVersionNo;";
                 new SqlParameter("@MaxSeconds", (object)maxSeconds ?? DBNull.Value),
                 new SqlParameter("@MinInclusive", minInclusive),
                 new SqlParameter("@MaxInclusive", maxInclusive),
+                new SqlParameter("@ThresholdUnit", (object)thresholdUnit ?? DBNull.Value),
                 new SqlParameter("@RuleText", (object)ruleText ?? DBNull.Value));
         }
 

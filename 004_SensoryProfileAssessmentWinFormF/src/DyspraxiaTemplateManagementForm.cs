@@ -408,11 +408,16 @@ namespace SensoryProfileAssessment.WinForm.Forms
             // version passed to the service.
             var version = Convert.ToInt32(_cmbVersions.SelectedItem);
             var dims = _service.GetDimensions(AppSession.CurrentUser, version);
-            // Each part loads independently. A failed call keeps that grid's previous data without
-            // showing any message.
+            // Each part loads independently. A failed call empties that grid and shows the
+            // service's message, so no row of another version is left to be saved.
             if (dims.Success)
             {
                 _gridDimensions.DataSource = dims.Data;
+            }
+            else
+            {
+                _gridDimensions.DataSource = null;
+                MessageBox.Show(dims.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
 
             var methods = _service.GetEvalMethods(AppSession.CurrentUser, version);
@@ -420,11 +425,21 @@ namespace SensoryProfileAssessment.WinForm.Forms
             {
                 _gridMethods.DataSource = methods.Data;
             }
+            else
+            {
+                _gridMethods.DataSource = null;
+                MessageBox.Show(methods.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
 
             var rules = _service.GetScoreRules(AppSession.CurrentUser, version);
             if (rules.Success)
             {
                 _gridRules.DataSource = rules.Data;
+            }
+            else
+            {
+                _gridRules.DataSource = null;
+                MessageBox.Show(rules.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
 
             ConfigureGridColumns();
@@ -785,7 +800,11 @@ namespace SensoryProfileAssessment.WinForm.Forms
             {
                 // Every row in the grid is written back, not only the changed ones, keyed by
                 // dimension and age group for the selected version.
-                _service.UpdateEvalMethod(AppSession.CurrentUser, versionNo, item.DimensionCode, item.AgeGroup, item.EvalMethod);
+                var resp = _service.UpdateEvalMethod(AppSession.CurrentUser, versionNo, item.DimensionCode, item.AgeGroup, item.EvalMethod);
+                if (!resp.Success)
+                {
+                    throw new InvalidOperationException(resp.Message);
+                }
             }
         }
 
@@ -801,7 +820,11 @@ namespace SensoryProfileAssessment.WinForm.Forms
             {
                 // Rules are written back keyed by dimension, age group and score value, for every
                 // row in the grid.
-                _service.UpdateScoreRule(AppSession.CurrentUser, versionNo, item.DimensionCode, item.AgeGroup, item.ScoreValue, item.RuleText);
+                var resp = _service.UpdateScoreRule(AppSession.CurrentUser, versionNo, item.DimensionCode, item.AgeGroup, item.ScoreValue, item.RuleText);
+                if (!resp.Success)
+                {
+                    throw new InvalidOperationException(resp.Message);
+                }
             }
         }
 
@@ -1003,8 +1026,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
         }
 
         /// <summary>
-        /// Only row-level styles are reset here. Cell styles are set separately by
-        /// PaintMissingCell.
+        /// Resets the row-level styles and drops the cell styles that PaintMissingCell set.
         /// </summary>
         private static void ResetGridHighlight(DataGridView grid)
         {
@@ -1013,6 +1035,10 @@ namespace SensoryProfileAssessment.WinForm.Forms
                 row.DefaultCellStyle.BackColor = Color.White;
                 row.DefaultCellStyle.SelectionBackColor = Color.FromArgb(219, 234, 254);
                 row.DefaultCellStyle.SelectionForeColor = Color.Black;
+                foreach (DataGridViewCell cell in row.Cells)
+                {
+                    cell.Style = null;
+                }
             }
         }
 

@@ -37,7 +37,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
         /// <summary>
         /// Id of the record in the editor. Zero means a new record, so Save sends TemplateId 0. It
         /// is set by a grid click, replaced by the id the service returns after Save or
-        /// CreateNewVersion, and reset to zero by ClearEditor.
+        /// CreateNewVersion, and reset to zero by ClearEditor and by a change of the filter.
         /// </summary>
         private long _currentTemplateId;
 
@@ -209,7 +209,9 @@ namespace SensoryProfileAssessment.WinForm.Forms
             _cboFilterAssessment.SelectedValueChanged += (s, e) =>
             {
                 // Changing the filter rebuilds the age-group and dimension lists for the new type
-                // and resets both to their first entry, then reloads the grid.
+                // and resets both to their first entry, then reloads the grid. The editor no longer
+                // shows the clicked record's key, so a save then creates a new record.
+                _currentTemplateId = 0;
                 BindAgeGroupOptionsByAssessmentType(_cboFilterAssessment.SelectedValue as string, null);
                 BindDimensionOptionsByAssessmentType(_cboFilterAssessment.SelectedValue as string, null);
                 LoadData();
@@ -286,8 +288,8 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
         private void SaveTemplate()
         {
-            // The assessment type comes from the left filter, not from the record that was loaded.
-            // Editing a record after switching the filter saves it under the filter's type.
+            // The assessment type comes from the left filter, which is the loaded record's own type:
+            // switching the filter makes the editor a new record of the filter's type.
             var assessmentType = _cboFilterAssessment.SelectedValue == null
                 ? string.Empty
                 : _cboFilterAssessment.SelectedValue.ToString();

@@ -356,8 +356,8 @@ namespace SensoryProfileAssessment.WinForm.Forms
         }
 
         /// <summary>
-        /// Fills every tab for the selected version. A lookup that fails leaves that group of grids
-        /// showing what they showed before, with no message.
+        /// Fills every tab for the selected version. A lookup that fails empties that group of grids
+        /// and shows the service's message, so no row of another version is left to be saved.
         /// </summary>
         private void LoadVersionData()
         {
@@ -375,6 +375,11 @@ namespace SensoryProfileAssessment.WinForm.Forms
                 _gridDimensions.DataSource = dimResp.Data;
                 ConfigureDimensionGridColumns();
             }
+            else
+            {
+                _gridDimensions.DataSource = null;
+                MessageBox.Show(dimResp.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
 
             OperationResult<List<PostureScoreRuleText>> textResp = _service.GetTextRules(AppSession.CurrentUser, versionNo);
             if (textResp.Success)
@@ -391,6 +396,14 @@ namespace SensoryProfileAssessment.WinForm.Forms
                     ConfigureTextRuleGridColumns(grid);
                 }
             }
+            else
+            {
+                foreach (DataGridView grid in _textGrids.Values)
+                {
+                    grid.DataSource = null;
+                }
+                MessageBox.Show(textResp.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
 
             OperationResult<List<PostureScoreRuleTimed>> timedResp = _service.GetTimedRules(AppSession.CurrentUser, versionNo);
             if (timedResp.Success)
@@ -405,12 +418,25 @@ namespace SensoryProfileAssessment.WinForm.Forms
                     ConfigureTimedRuleGridColumns(grid);
                 }
             }
+            else
+            {
+                foreach (DataGridView grid in _timedGrids.Values)
+                {
+                    grid.DataSource = null;
+                }
+                MessageBox.Show(timedResp.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
 
             OperationResult<List<PostureIepTriggerTemplate>> iepResp = _service.GetIepTriggers(AppSession.CurrentUser, versionNo);
             if (iepResp.Success)
             {
                 _gridIep.DataSource = iepResp.Data;
                 ConfigureIepGridColumns();
+            }
+            else
+            {
+                _gridIep.DataSource = null;
+                MessageBox.Show(iepResp.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 
@@ -576,11 +602,15 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
             foreach (PostureDimensionTemplate row in rows)
             {
-                _service.UpdateDimensionEvalMethod(
+                OperationResult resp = _service.UpdateDimensionEvalMethod(
                     AppSession.CurrentUser,
                     versionNo,
                     row.DimensionCode,
                     row.EvalMethod);
+                if (!resp.Success)
+                {
+                    throw new InvalidOperationException(resp.Message);
+                }
             }
         }
 
@@ -604,18 +634,21 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
             foreach (PostureScoreRuleText row in rows)
             {
-                _service.UpdateTextRule(
+                OperationResult resp = _service.UpdateTextRule(
                     AppSession.CurrentUser,
                     versionNo,
                     row.DimensionCode,
                     row.ScoreValue,
                     row.RuleText);
+                if (!resp.Success)
+                {
+                    throw new InvalidOperationException(resp.Message);
+                }
             }
         }
 
         /// <summary>
         /// Each row is identified by version, dimension code, age group and score value.
-        /// ThresholdUnit is editable in the grid but is not passed to the service here.
         /// </summary>
         private void SaveTimedRulesForDimension(int versionNo, string dimensionCode)
         {
@@ -633,7 +666,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
             foreach (PostureScoreRuleTimed row in rows)
             {
-                _service.UpdateTimedRule(
+                OperationResult resp = _service.UpdateTimedRule(
                     AppSession.CurrentUser,
                     versionNo,
                     row.DimensionCode,
@@ -643,7 +676,12 @@ namespace SensoryProfileAssessment.WinForm.Forms
                     row.MaxSeconds,
                     row.MinInclusive,
                     row.MaxInclusive,
+                    row.ThresholdUnit,
                     row.RuleText);
+                if (!resp.Success)
+                {
+                    throw new InvalidOperationException(resp.Message);
+                }
             }
         }
 
@@ -660,11 +698,15 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
             foreach (PostureIepTriggerTemplate row in rows)
             {
-                _service.SaveIepTrigger(
+                OperationResult resp = _service.SaveIepTrigger(
                     AppSession.CurrentUser,
                     versionNo,
                     row.TriggerKey,
                     row.IepText);
+                if (!resp.Success)
+                {
+                    throw new InvalidOperationException(resp.Message);
+                }
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using SensoryProfileAssessment.BLL.Services;
 using SensoryProfileAssessment.DAL.Infrastructure;
@@ -143,6 +144,88 @@ namespace SensoryProfileAssessment.Tests
                 var titleBar = form.Controls.Cast<Control>().Single(c => c.Dock == DockStyle.Top);
                 Assert.All(form.Controls.Cast<Control>().Where(c => c != titleBar), c => Assert.True(c.Top >= titleBar.Bottom, c.Dock + " panel at " + c.Top));
             }
+        }
+
+        [Fact]
+        public void InterventionTemplateForm_SaveAfterAFilterChangeKeepsTheClickedRecordAndAddsTheShownOne()
+        {
+            var admin = TestData.SuperAdmin();
+            string title = TestData.Unique("筛选后保存");
+            var clicked = new InterventionTemplateService().Save(admin, new InterventionTemplate
+            {
+                AssessmentType = "Dyspraxia", SeverityLevel = "General", AgeGroup = "5-6", DimensionCode = "SOMATO", TemplateTitle = title, TemplateContent = "训练内容", IsActive = true
+            });
+            Assert.True(clicked.Success, clicked.Message);
+            AppSession.CurrentUser = admin;
+            using (var form = new InterventionTemplateManagementForm())
+            {
+                form.Show();
+                var controls = AllControls(form).ToList();
+                var grid = controls.OfType<DataGridView>().Single();
+                int row = grid.Rows.Cast<DataGridViewRow>().Single(r => ((InterventionTemplate)r.DataBoundItem).TemplateId == clicked.Data).Index;
+                typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, row) });
+                // The editor now shows 感觉区辨/边缘通用/no age group/PS.
+                controls.OfType<ComboBox>().Single(c => c.Parent is FlowLayoutPanel).SelectedValue = "SensoryDiscrimination";
+                Assert.Equal(new[] { "提示" }, ClickClosingMessageBoxes(controls.OfType<Button>().Single(b => b.Text == "保存")));
+            }
+
+            var repository = new InterventionTemplateRepository();
+            Assert.Equal(title, repository.GetActiveTemplates("SensoryDiscrimination", "General", null, new List<string> { "PS" }).Single().TemplateTitle);
+            Assert.Equal(clicked.Data, repository.GetActiveTemplates("Dyspraxia", "General", "5-6", new List<string> { "SOMATO" }).Single().TemplateId);
+        }
+
+        [Fact]
+        public void PostureTemplateForm_SavesTheUnitEditedOnATimedRuleTab()
+        {
+            var admin = TestData.SuperAdmin();
+            var service = new PostureTemplateService();
+            int version = service.CreateNewVersion(admin, service.GetActiveVersion(admin).Data).Data;
+            AppSession.CurrentUser = admin;
+            using (var form = new PostureTemplateManagementForm())
+            {
+                form.Show();
+                var controls = AllControls(form).ToList();
+                controls.OfType<ComboBox>().Single().SelectedItem = version;
+                var tabs = controls.OfType<TabControl>().Single();
+                tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "俯卧位伸展");
+                var grid = tabs.SelectedTab.Controls.OfType<DataGridView>().Single();
+                grid.Rows[0].Cells["ThresholdUnit"].Value = "s";
+                var rule = (PostureScoreRuleTimed)grid.Rows[0].DataBoundItem;
+                Assert.Equal(new[] { "提示" }, ClickClosingMessageBoxes(controls.OfType<Button>().Single(b => b.Text == "保存修改")));
+
+                var stored = service.GetTimedRules(admin, version).Data.Single(r => r.DimensionCode == rule.DimensionCode && r.AgeGroup == rule.AgeGroup && r.ScoreValue == rule.ScoreValue);
+                Assert.Equal("s", stored.ThresholdUnit);
+            }
+        }
+
+        private static IEnumerable<Control> AllControls(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (Control grandChild in AllControls(child))
+                    yield return grandChild;
+            }
+        }
+
+        /// <summary>Clicks the button and closes every message box that it opens; returns their captions.</summary>
+        private static List<string> ClickClosingMessageBoxes(Button button)
+        {
+            var captions = new List<string>();
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != button.FindForm()).ToList())
+                    {
+                        captions.Add(box.Text);
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                button.PerformClick();
+            }
+            return captions;
         }
     }
 }
