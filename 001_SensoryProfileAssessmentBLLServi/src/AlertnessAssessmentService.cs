@@ -1113,7 +1113,7 @@ namespace SensoryProfileAssessment.BLL.Services
 
             start += tag.Length;
             int end = normalized.IndexOf("【", start, StringComparison.Ordinal);
-            return (end > start ? normalized.Substring(start, end - start) : normalized.Substring(start)).Trim();
+            return (end >= start ? normalized.Substring(start, end - start) : normalized.Substring(start)).Trim();
         }
 
         private static string NormalizeSeverityDisplay(string text)

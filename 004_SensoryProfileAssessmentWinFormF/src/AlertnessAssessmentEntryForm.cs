@@ -265,7 +265,8 @@ namespace SensoryProfileAssessment.WinForm.Forms
             // The label fills the space from its left edge at 18 up to 12 pixels before the combo,
             // but is never narrower than 220. With comboLeft 489 that is 489 - 30 = 459.
             int labelWidth = Math.Max(220, comboLeft - 18 - 12);
-            int top = 8;
+            int scrollOffset = _pnlQuestions.VerticalScroll.Value;
+            int top = 8 - scrollOffset;
 
             for (int i = 0; i < _questions.Count; i++)
             {
@@ -291,7 +292,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
             // Gives the panel a scroll height that reaches the last row plus an 8-pixel margin.
             // Without it the absolutely placed rows would not make the panel scroll.
-            _pnlQuestions.AutoScrollMinSize = new System.Drawing.Size(0, top + 8);
+            _pnlQuestions.AutoScrollMinSize = new System.Drawing.Size(0, top + scrollOffset + 8);
         }
 
         private static string FormatQuestionText(AlertnessQuestion question)
@@ -493,7 +494,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
             // after it, the value runs to the end of the text. A missing tag or empty conclusion
             // yields "", which the caller replaces with default wording.
             int end = text.IndexOf("【", start, StringComparison.Ordinal);
-            string value = end > start
+            string value = end >= start
                 ? text.Substring(start, end - start)
                 : text.Substring(start);
             return value.Trim();

@@ -211,6 +211,11 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
         private void WebClientOnDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Cancelled)
+            {
+                return;
+            }
+
             if (e.Error != null)
             {
                 _lblProgress.Text = "下载失败";
@@ -254,15 +259,15 @@ namespace SensoryProfileAssessment.WinForm.Forms
             }
         }
 
-        private bool VerifyPackageHash()
+        internal bool VerifyPackageHash()
         {
             var expectedHash = (_decision.PackageSha256 ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(expectedHash)
                 || string.Equals(expectedHash, "REPLACE_WITH_REAL_SHA256", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(expectedHash, "NO_SHA256_CHECK", StringComparison.OrdinalIgnoreCase))
             {
-                _lblProgress.Text = "已跳过 SHA256 校验，准备安装...";
-                return true;
+                MessageBox.Show("升级包缺少 SHA256 校验值，无法安装。", "更新错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return false;
             }
 
             var actualHash = ComputeSha256(_downloadFilePath);
@@ -363,12 +368,13 @@ namespace SensoryProfileAssessment.WinForm.Forms
                          $"start \"\" \"{installerPath}\"" + Environment.NewLine;
             }
 
-            File.WriteAllText(launcherPath, script, System.Text.Encoding.ASCII);
+            File.WriteAllText(launcherPath, script, System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
             return launcherPath;
         }
 
         private void AppUpgradeForm_FormClosing(object sender, FormClosingEventArgs e)
         {
+            _webClient.CancelAsync();
             if (_decision.IsMandatory && !_installStarted && this.DialogResult != DialogResult.OK)
             {
                 this.DialogResult = DialogResult.Cancel;

@@ -14,6 +14,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
         public ChangePasswordForm()
         {
             InitializeComponent();
+            components.Add(_toolTip);
             ConfigureForm();
             ConfigureRuntimeUi();
             UiStyleHelper.ApplyComfortScale(this, 10.5F);

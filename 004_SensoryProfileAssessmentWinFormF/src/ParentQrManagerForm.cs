@@ -252,7 +252,9 @@ namespace SensoryProfileAssessment.WinForm.Forms
             _lblLinkStatusValue.ForeColor = link.IsCompleted ? Color.Green : (link.IsActive ? Color.Blue : Color.DarkGray);
 
             _txtUrl.Text = link.Url ?? string.Empty;
+            var previousImage = _picQr.Image;
             _picQr.Image = LoadQrImage(link.QrCodeUrl);
+            previousImage?.Dispose();
             // Once the parent has completed the questionnaire, copying and downloading are blocked
             // even though the URL and image are still displayed. The tooltip tells staff to
             // regenerate instead.
@@ -274,24 +276,6 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
         private void GenerateLink()
         {
-            // A submitted evaluation must be reopened before a new link is useful to the parent.
-            // The user confirms first, and generation aborts if the reopen fails.
-            if (IsSubmitted())
-            {
-                if (MessageBox.Show(this, "当前评估已提交，是否先退回待填写再生成二维码？", "确认操作",
-                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
-                {
-                    return;
-                }
-
-                var reopenBeforeGen = _parentFormService.ReopenForParent(AppSession.CurrentUser, _evalId);
-                if (!reopenBeforeGen.Success)
-                {
-                    ShowError(reopenBeforeGen.Message);
-                    return;
-                }
-            }
-
             var baseUrl = ResolveBaseUrl();
             if (string.IsNullOrWhiteSpace(baseUrl))
             {
@@ -306,6 +290,24 @@ namespace SensoryProfileAssessment.WinForm.Forms
                 if (MessageBox.Show(this, "生成新链接将自动关闭旧链接，是否继续？", "确认生成",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 {
+                    return;
+                }
+            }
+
+            // A submitted evaluation must be reopened before a new link is useful to the parent.
+            // The user confirms first, and generation aborts if the reopen fails.
+            if (IsSubmitted())
+            {
+                if (MessageBox.Show(this, "当前评估已提交，是否先退回待填写再生成二维码？", "确认操作",
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                {
+                    return;
+                }
+
+                var reopenBeforeGen = _parentFormService.ReopenForParent(AppSession.CurrentUser, _evalId);
+                if (!reopenBeforeGen.Success)
+                {
+                    ShowError(reopenBeforeGen.Message);
                     return;
                 }
             }
@@ -584,6 +586,15 @@ namespace SensoryProfileAssessment.WinForm.Forms
         {
             _lblMessage.ForeColor = Color.Firebrick;
             _lblMessage.Text = message;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _toolTip.Dispose();
+            }
+            base.Dispose(disposing);
         }
     }
 }

@@ -393,7 +393,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
             var scrollWidth = _pnlQuestions.VerticalScroll.Visible ? SystemInformation.VerticalScrollBarWidth : 0;
             var comboLeft = Math.Max(320, _pnlQuestions.ClientSize.Width - scrollWidth - 156 - 2);
             var labelWidth = Math.Max(220, comboLeft - 16 - 12);
-            var top = 8;
+            var top = 8 - _pnlQuestions.VerticalScroll.Value;
 
             for (var i = 0; i < _questions.Count; i++)
             {

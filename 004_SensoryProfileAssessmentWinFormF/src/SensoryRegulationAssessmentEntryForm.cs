@@ -481,7 +481,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
             // of 320 and 220 keep narrow panels usable, and rows then overflow horizontally.
             int comboLeft = Math.Max(320, _pnlQuestions.ClientSize.Width - scrollBarWidth - 156 - 2);
             int labelWidth = Math.Max(220, comboLeft - 16 - 12);
-            int y = 8;
+            int y = 8 - _pnlQuestions.VerticalScroll.Value;
 
             for (int i = 0; i < _questions.Count; i++)
             {

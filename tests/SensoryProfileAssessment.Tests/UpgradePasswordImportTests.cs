@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using NPOI.XSSF.UserModel;
 using SensoryProfileAssessment.BLL.Services;
 using SensoryProfileAssessment.DAL.Infrastructure;
+using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.Model.Enums;
 using SensoryProfileAssessment.WinForm.Forms;
 using SensoryProfileAssessment.WinForm.Session;
@@ -39,6 +41,30 @@ namespace SensoryProfileAssessment.Tests
             var flagged = service.GetUpgradeDecision(app, "Stable", "1.3.0");
             Assert.True(flagged.Data.IsMandatory);
             Assert.Equal("检测到强制更新版本。", flagged.Message);
+        }
+
+        [Fact]
+        public void Upgrade_PackageWithoutSha256IsNotInstalled()
+        {
+            var decision = new AppUpgradeDecision { HasUpdate = true, TargetVersion = "1.2.0", PackageUrl = "http://127.0.0.1/1.2.0.zip", PackageSha256 = " " };
+            string shown = null;
+            using (var form = new AppUpgradeForm(decision))
+            using (var timer = new Timer { Interval = 100 })
+            {
+                // Answers the warning box the check shows.
+                timer.Tick += (s, e) =>
+                {
+                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Modal);
+                    if (box != null)
+                    {
+                        shown = box.Text;
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                Assert.False(form.VerifyPackageHash());
+            }
+            Assert.Equal("更新错误", shown);
         }
 
         [Fact]
