@@ -61,9 +61,11 @@ namespace SensoryProfileAssessment.BLL.Services
                 return OperationResult<long>.Ok(_repository.Insert(template), "模板已创建。");
             }
 
-            if (template.IsActive)
+            // Update keeps the stored key, so the stored record's key is the one deactivated.
+            InterventionTemplate stored = _repository.GetList(string.Empty).FirstOrDefault(t => t.TemplateId == template.TemplateId);
+            if (template.IsActive && stored != null)
             {
-                _repository.DeactivateKey(template.AssessmentType, template.SeverityLevel, template.AgeGroup, template.DimensionCode);
+                _repository.DeactivateKey(stored.AssessmentType, stored.SeverityLevel, stored.AgeGroup, stored.DimensionCode);
             }
 
             if (_repository.Update(template) <= 0)

@@ -162,11 +162,15 @@ namespace SensoryProfileAssessment.Tests
             var stored = service.GetList(admin, "Posture").Data.Single(t => t.TemplateId == created.Data);
             Assert.Equal(1, stored.VersionNo);
             stored.TemplateContent = "改后的训练内容";
+            // A key changed in the editor is not stored, and takes no other key's active template.
+            var other = service.Save(admin, new InterventionTemplate { AssessmentType = "Posture", SeverityLevel = "Abnormal", DimensionCode = code, TemplateTitle = "另一模板", TemplateContent = "训练内容", IsActive = true });
+            stored.SeverityLevel = "Abnormal";
             Assert.True(service.Save(admin, stored).Success);
+            Assert.Equal(other.Data, new InterventionTemplateRepository().GetActiveTemplates("Posture", "Abnormal", null, new List<string> { code }).Single().TemplateId);
 
             var next = service.CreateNewVersion(admin, stored.TemplateId);
             Assert.True(next.Success, next.Message);
-            var versions = service.GetList(admin, "Posture").Data.Where(t => t.DimensionCode == code).ToList();
+            var versions = service.GetList(admin, "Posture").Data.Where(t => t.DimensionCode == code && t.SeverityLevel == "Borderline").ToList();
             Assert.Equal(new[] { 2, 1 }, versions.Select(t => t.VersionNo));
             Assert.Equal(new[] { true, false }, versions.Select(t => t.IsActive));
             Assert.Equal("改后的训练内容", versions[0].TemplateContent);
