@@ -119,6 +119,11 @@ namespace SensoryProfileAssessment.WinForm.Forms
             _tabs.TabPages.Add(BuildTab("维度定义（固定5维）", out _gridDimensions));
             _tabs.TabPages.Add(BuildMethodTab());
             _tabs.TabPages.Add(BuildRuleTab());
+            // Mono regenerates a grid's columns and rows when its handle is created, so each
+            // binding is followed by the grid's column configuration and the missing-item marks.
+            _gridDimensions.DataBindingComplete += (s, e) => ConfigureDimensionGridColumns();
+            _gridMethods.DataBindingComplete += (s, e) => { ConfigureMethodGridColumns(); HighlightMissingItems(); };
+            _gridRules.DataBindingComplete += (s, e) => { ConfigureRuleGridColumns(); HighlightMissingItems(); };
 
             var bottom = new Panel
             {

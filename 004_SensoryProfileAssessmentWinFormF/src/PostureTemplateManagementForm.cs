@@ -150,6 +150,9 @@ namespace SensoryProfileAssessment.WinForm.Forms
             // Each tab tag tells SaveCurrentTab which save routine to run: "dim", "iep",
             // "text|CODE" or "timed|CODE".
             _tabs.TabPages.Add(BuildTab("维度定义", out _gridDimensions, "dim"));
+            // Mono regenerates a grid's columns when its handle is created, so each binding is
+            // followed by the grid's column configuration.
+            _gridDimensions.DataBindingComplete += (s, e) => ConfigureDimensionGridColumns();
 
             // Tabs appear in the order of DimensionTabs. Item3 decides whether a code's grid goes
             // into _timedGrids or _textGrids, and that choice also decides which rule list fills
@@ -168,14 +171,17 @@ namespace SensoryProfileAssessment.WinForm.Forms
                 if (isTimed)
                 {
                     _timedGrids[code] = grid;
+                    grid.DataBindingComplete += (s, e) => ConfigureTimedRuleGridColumns(grid);
                 }
                 else
                 {
                     _textGrids[code] = grid;
+                    grid.DataBindingComplete += (s, e) => ConfigureTextRuleGridColumns(grid);
                 }
             }
 
             _tabs.TabPages.Add(BuildTab("IEP触发模板", out _gridIep, "iep"));
+            _gridIep.DataBindingComplete += (s, e) => ConfigureIepGridColumns();
 
             Panel bottomHintPanel = new Panel
             {

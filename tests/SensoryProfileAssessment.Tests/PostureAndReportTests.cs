@@ -231,6 +231,8 @@ namespace SensoryProfileAssessment.Tests
                 var tabs = controls.OfType<TabControl>().Single();
                 tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "俯卧位伸展");
                 var grid = tabs.SelectedTab.Controls.OfType<DataGridView>().Single();
+                Assert.False(grid.Columns["ThresholdUnit"].ReadOnly);
+                Assert.Equal("单位", grid.Columns["ThresholdUnit"].HeaderText);
                 grid.Rows[0].Cells["ThresholdUnit"].Value = "s";
                 var rule = (PostureScoreRuleTimed)grid.Rows[0].DataBoundItem;
                 Assert.Equal(new[] { "提示" }, ClickClosingMessageBoxes(controls.OfType<Button>().Single(b => b.Text == "保存修改")));
