@@ -208,7 +208,7 @@ namespace SensoryProfileAssessment.Tests
                 typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, row) });
                 // The editor now shows 感觉区辨/边缘通用/no age group/PS.
                 controls.OfType<ComboBox>().Single(c => c.Parent is FlowLayoutPanel).SelectedValue = "SensoryDiscrimination";
-                Assert.Equal(new[] { "提示" }, ClickClosingMessageBoxes(controls.OfType<Button>().Single(b => b.Text == "保存")));
+                Assert.Equal(new[] { "提示" }, TestData.ClosingMessageBoxes(form, controls.OfType<Button>().Single(b => b.Text == "保存").PerformClick));
             }
 
             var repository = new InterventionTemplateRepository();
@@ -235,7 +235,7 @@ namespace SensoryProfileAssessment.Tests
                 Assert.Equal("单位", grid.Columns["ThresholdUnit"].HeaderText);
                 grid.Rows[0].Cells["ThresholdUnit"].Value = "s";
                 var rule = (PostureScoreRuleTimed)grid.Rows[0].DataBoundItem;
-                Assert.Equal(new[] { "提示" }, ClickClosingMessageBoxes(controls.OfType<Button>().Single(b => b.Text == "保存修改")));
+                Assert.Equal(new[] { "提示" }, TestData.ClosingMessageBoxes(form, controls.OfType<Button>().Single(b => b.Text == "保存修改").PerformClick));
 
                 var stored = service.GetTimedRules(admin, version).Data.Single(r => r.DimensionCode == rule.DimensionCode && r.AgeGroup == rule.AgeGroup && r.ScoreValue == rule.ScoreValue);
                 Assert.Equal("s", stored.ThresholdUnit);
@@ -250,26 +250,6 @@ namespace SensoryProfileAssessment.Tests
                 foreach (Control grandChild in AllControls(child))
                     yield return grandChild;
             }
-        }
-
-        /// <summary>Clicks the button and closes every message box that it opens; returns their captions.</summary>
-        private static List<string> ClickClosingMessageBoxes(Button button)
-        {
-            var captions = new List<string>();
-            using (var timer = new Timer { Interval = 100 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != button.FindForm()).ToList())
-                    {
-                        captions.Add(box.Text);
-                        box.Close();
-                    }
-                };
-                timer.Start();
-                button.PerformClick();
-            }
-            return captions;
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using SensoryProfileAssessment.BLL.Services;
 using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.Model.Enums;
@@ -83,6 +85,26 @@ namespace SensoryProfileAssessment.Tests
             var questions = new AlertnessAssessmentService().GetQuestions(user, evalId);
             Assert.True(questions.Success, questions.Message);
             return questions.Data.ConvertAll(q => new AlertnessAnswerItem { QuestionId = q.Id, QuestionCode = q.QuestionCode, AnswerValue = value });
+        }
+
+        /// <summary>Runs the action and closes every message box that it opens over the form; returns their captions.</summary>
+        public static System.Collections.Generic.List<string> ClosingMessageBoxes(Form owner, Action action)
+        {
+            var captions = new System.Collections.Generic.List<string>();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != owner).ToList())
+                    {
+                        captions.Add(box.Text);
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                action();
+            }
+            return captions;
         }
 
         /// <summary>The text of a PDF file, by poppler's pdftotext.</summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using NPOI.XSSF.UserModel;
 using SensoryProfileAssessment.BLL.Services;
 using SensoryProfileAssessment.DAL.Infrastructure;
@@ -47,24 +46,12 @@ namespace SensoryProfileAssessment.Tests
         public void Upgrade_PackageWithoutSha256IsNotInstalled()
         {
             var decision = new AppUpgradeDecision { HasUpdate = true, TargetVersion = "1.2.0", PackageUrl = "http://127.0.0.1/1.2.0.zip", PackageSha256 = " " };
-            string shown = null;
+            bool verified = true;
             using (var form = new AppUpgradeForm(decision))
-            using (var timer = new Timer { Interval = 100 })
             {
-                // Answers the warning box the check shows.
-                timer.Tick += (s, e) =>
-                {
-                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Modal);
-                    if (box != null)
-                    {
-                        shown = box.Text;
-                        box.Close();
-                    }
-                };
-                timer.Start();
-                Assert.False(form.VerifyPackageHash());
+                Assert.Equal(new[] { "更新错误" }, TestData.ClosingMessageBoxes(form, () => verified = form.VerifyPackageHash()));
             }
-            Assert.Equal("更新错误", shown);
+            Assert.False(verified);
         }
 
         [Fact]
