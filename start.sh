@@ -9,7 +9,7 @@ dotnet build -v q SensoryProfileAssessment.slnx >/dev/null
 mkdir -p data
 trap stop_stand_ins EXIT
 start_stand_ins 14330 data/spa.db 18090
-exe=004_SensoryProfileAssessmentWinFormF/bin/Debug/net48/SensoryProfileAssessment.WinForm.exe
+exe=SensoryProfileAssessment.WinForm/bin/Debug/net48/SensoryProfileAssessment.WinForm.exe
 if [ -n "${DISPLAY:-}" ]; then
   MONO_IOMAP=all mono "$exe"
 else
