@@ -4,7 +4,7 @@ namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
     /// PC端版本记录。
-    /// 对应表：sp_app_client_version
+    /// 对应表：AppClientVersion
     /// </summary>
     public class AppClientVersion
     {

@@ -4,7 +4,7 @@ using System;
 namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
-    /// 考评用户实体，对应数据库表 sp_assessor_user。
+    /// 考评用户实体，对应数据库表 AssessorUser。
     /// 统一承载超级管理员、机构管理员、考评员三类账号。
     /// </summary>
     public class AssessorUser

@@ -4,7 +4,7 @@ using System;
 namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
-    /// 被评儿童档案实体，对应数据库表 sp_child_profile。
+    /// 被评儿童档案实体，对应数据库表 ChildProfile。
     /// 同一机构内按姓名和出生日期识别为同一儿童。
     /// </summary>
     public class ChildProfile

@@ -13,7 +13,7 @@ namespace SensoryProfileAssessment.Model.Entities
 
         /// <summary>
         /// 当前机构授权名额。
-        /// 从机构档案 sp_org_profile 中读取。
+        /// 从机构档案 Organization 中读取。
         /// </summary>
         public int AuthQuota { get; set; }
 

@@ -4,7 +4,7 @@ namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
     /// 儿童感统失调评估最终结果。
-    /// 对应表：sp_dyspraxia_assessment_result
+    /// 对应表：DyspraxiaAssessmentResult
     /// </summary>
     public class DyspraxiaAssessmentResult : IAssessmentResult
     {

@@ -4,7 +4,7 @@ namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
     /// 儿童感统失调评估-评估方式模板配置。
-    /// 对应表：sp_dyspraxia_eval_method_template
+    /// 对应表：DyspraxiaEvalMethodTemplate
     /// </summary>
     public class DyspraxiaEvalMethodTemplate
     {

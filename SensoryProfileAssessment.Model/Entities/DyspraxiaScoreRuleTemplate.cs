@@ -4,7 +4,7 @@ namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
     /// 儿童感统失调评估-得分计分规则配置。
-    /// 对应表：sp_dyspraxia_score_rule_template
+    /// 对应表：DyspraxiaScoreRuleTemplate
     /// </summary>
     public class DyspraxiaScoreRuleTemplate
     {

@@ -4,7 +4,7 @@ using System;
 namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
-    /// 基础评测记录实体，对应数据库表 sp_eval_record。
+    /// 基础评测记录实体，对应数据库表 Evaluation。
     /// 作用：记录一次评测的统一主流程信息，是所有业务评测结果和干预方案的主表。
     /// </summary>
     public class EvaluationRecord

@@ -3,7 +3,7 @@ using System;
 namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
-    /// 干预模板 - 对应数据库表 sp_intervention_template
+    /// 干预模板 - 对应数据库表 AssessmentInterventionTemplate
     /// </summary>
     public class InterventionTemplate
     {

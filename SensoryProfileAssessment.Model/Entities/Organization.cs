@@ -4,7 +4,7 @@ using System;
 namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
-    /// 机构实体，对应数据库表 sp_org_profile。
+    /// 机构实体，对应数据库表 Organization。
     /// 用于多机构数据隔离。
     /// </summary>
     public class Organization

@@ -3,7 +3,7 @@ using System;
 namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
-    /// 家长表单链接实体，对应数据库表 sp_parent_form_link。
+    /// 家长表单链接实体，对应数据库表 ParentFormLink。
     /// 作用：保存家长表二维码链接的 token、类型、有效期、提交次数和访问记录。
     /// </summary>
     public class ParentFormLink

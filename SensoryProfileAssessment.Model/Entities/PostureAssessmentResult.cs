@@ -4,7 +4,7 @@ namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
     /// 感觉处理对身体姿势功能评估最终结果。
-    /// 对应表：sp_posture_assessment_result
+    /// 对应表：PostureAssessmentResult
     /// </summary>
     public class PostureAssessmentResult : IAssessmentResult
     {

@@ -4,7 +4,7 @@ namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
     /// 感觉处理对身体姿势功能评估-维度模板配置。
-    /// 对应表：sp_posture_dimension_template
+    /// 对应表：PostureDimensionTemplate
     /// </summary>
     public class PostureDimensionTemplate
     {

@@ -4,7 +4,7 @@ namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
     /// 感觉处理对身体姿势功能评估-IEP触发模板配置。
-    /// 对应表：sp_posture_iep_trigger_template
+    /// 对应表：PostureIepTriggerTemplate
     /// </summary>
     public class PostureIepTriggerTemplate
     {

@@ -4,7 +4,7 @@ namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
     /// 感觉处理对身体姿势功能评估-文本型评分规则。
-    /// 对应表：sp_posture_score_rule_text
+    /// 对应表：PostureScoreRuleText
     /// </summary>
     public class PostureScoreRuleText
     {

@@ -4,7 +4,7 @@ namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
     /// 感觉处理对身体姿势功能评估-计时型评分规则。
-    /// 对应表：sp_posture_score_rule_timed
+    /// 对应表：PostureScoreRuleTimed
     /// </summary>
     public class PostureScoreRuleTimed
     {

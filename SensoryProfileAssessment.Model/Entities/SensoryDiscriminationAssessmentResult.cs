@@ -4,7 +4,7 @@ namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
     /// 感觉辨别能力测评最终结果。
-    /// 对应表：sp_sensory_discrimination_result
+    /// 对应表：SensoryDiscriminationResult
     /// </summary>
     public class SensoryDiscriminationAssessmentResult : IAssessmentResult
     {

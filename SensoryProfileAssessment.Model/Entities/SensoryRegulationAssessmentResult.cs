@@ -4,7 +4,7 @@ namespace SensoryProfileAssessment.Model.Entities
 {
     /// <summary>
     /// 感觉调节能力测评最终结果。
-    /// 对应表：sp_sensory_regulation_result
+    /// 对应表：SensoryRegulationResult
     /// </summary>
     public class SensoryRegulationAssessmentResult : IAssessmentResult
     {
