@@ -95,7 +95,7 @@ namespace SensoryProfileAssessment.Model.Entities
     }
 
     /// <summary>
-    /// 升级決策結果
+    /// 升级决策结果
     /// </summary>
     public class AppUpgradeDecision
     {

@@ -22,7 +22,7 @@ namespace SensoryProfileAssessment.Model.Entities
         /// <summary>感觉系统维度：AROUSAL / VESTIBULAR / MOTOR_PLANNING</summary>
         public string SenseSystem { get; set; }
 
-        /// <summary>评估模式：両极 / 行为模式</summary>
+        /// <summary>评估模式：两极 / 行为模式</summary>
         public string PatternType { get; set; }
 
         /// <summary>题目编号（如 A1, A3, B5 等）</summary>
