@@ -70,7 +70,6 @@ namespace SensoryProfileAssessment.DAL.Repositories
                 new SqlParameter("@ContactPhone", (object)entity.ContactPhone ?? DBNull.Value),
                 new SqlParameter("@Status", (byte)entity.Status));
 
-            // Unlike the template insert, a null scalar here throws rather than returning 0.
             return Convert.ToInt64(scalar);
         }
 
