@@ -68,8 +68,8 @@ namespace SensoryProfileAssessment.DAL.Repositories
             // Copies the row named by @QuestionId, deactivates every version that shares its
             // ItemCode and inserts the copy as MAX(VersionNo) + 1 with IsActive = 1. For example,
             // if the item holds versions 1 and 3, the new row is version 4 and is the only active
-            // one for that ItemCode. The statements run as one batch, and the shown code opens no
-            // transaction around them.
+            // one for that ItemCode. The statements run as one batch, with no transaction around
+            // them.
             var obj = SqlDbHelper.ExecuteScalar(@"
                 DECLARE @ItemCode VARCHAR(10), @DimCode VARCHAR(2), @DimName NVARCHAR(20),
                         @ItemName NVARCHAR(30), @Content NVARCHAR(MAX), @SortOrder INT, @MaxVer INT;
