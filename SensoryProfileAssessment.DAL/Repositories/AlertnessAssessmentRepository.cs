@@ -186,8 +186,8 @@ namespace SensoryProfileAssessment.DAL.Repositories
             sql.AppendLine("DELETE FROM dbo.AlertnessAssessmentAnswer WHERE EvalId = @EvalId;");
 
             // Each answer gets its own numbered parameters, for example @QuestionId0 and
-            // @AnswerValue0, so every INSERT in the batch binds its own values. A long list
-            // increases the parameter count one-for-one.
+            // @AnswerValue0, so every INSERT in the batch binds its own values. Each answer adds
+            // two parameters, so the count grows with the list.
             for (int i = 0; i < safeAnswers.Count; i++)
             {
                 AlertnessAnswerItem item = safeAnswers[i];
