@@ -519,16 +519,16 @@ namespace SensoryProfileAssessment.WinForm.Forms
         /// </summary>
         private static string ResolveBaseUrl()
         {
-            var fromSection = (ConfigurationManager.AppSettings["WebBaseUrl"] ?? string.Empty).Trim();
-            if (!string.IsNullOrWhiteSpace(fromSection))
+            var webBaseUrl = (ConfigurationManager.AppSettings["WebBaseUrl"] ?? string.Empty).Trim();
+            if (!string.IsNullOrWhiteSpace(webBaseUrl))
             {
-                return fromSection.TrimEnd('/');
+                return webBaseUrl.TrimEnd('/');
             }
 
-            var fromKey = (ConfigurationManager.AppSettings["ParentFormBaseUrl"] ?? string.Empty).Trim();
-            if (!string.IsNullOrWhiteSpace(fromKey))
+            var parentFormBaseUrl = (ConfigurationManager.AppSettings["ParentFormBaseUrl"] ?? string.Empty).Trim();
+            if (!string.IsNullOrWhiteSpace(parentFormBaseUrl))
             {
-                return fromKey.TrimEnd('/');
+                return parentFormBaseUrl.TrimEnd('/');
             }
 
             return string.Empty;
