@@ -193,7 +193,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
         private void LoadOptions()
         {
-            // Options with a blank Value are dropped, which likely removes an "all" entry. Save
+            // Options with a blank Value are dropped, which removes the "全部" (all) entry. Save
             // refuses a blank assessment type, so the filter must always hold a concrete type.
             var assessmentTypes = UiTextMapper.GetAssessmentTypeOptions()
                 .Where(o => !string.IsNullOrWhiteSpace(o.Value))

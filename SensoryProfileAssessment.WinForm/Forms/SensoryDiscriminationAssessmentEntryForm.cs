@@ -665,8 +665,8 @@ namespace SensoryProfileAssessment.WinForm.Forms
                 }
             }
 
-            // The QR button text is refreshed after every export attempt, even when the dialog is
-            // cancelled.
+            // The QR button text is refreshed after an export. Cancelling the dialog returns
+            // before this line, so it is not refreshed then.
             RefreshParentQrActionText();
         }
 

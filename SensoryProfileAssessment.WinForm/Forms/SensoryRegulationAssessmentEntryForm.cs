@@ -73,8 +73,8 @@ namespace SensoryProfileAssessment.WinForm.Forms
             // are positioned afterwards by RelayoutQuestionEditors from the panel's actual client
             // width.
             UiStyleHelper.ApplyComfortScale(this, 10.5f);
-            // Questions must load before the result, because the result text and the editors are
-            // independent. A failure here leaves the panel empty but still lets the result show.
+            // The result text and the editors are independent, so a failure here leaves the panel
+            // empty but still lets the result show.
             LoadQuestionsAndAnswers();
             LoadResult(false);
             RefreshParentQrActionText();
@@ -466,8 +466,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
         private void RelayoutQuestionEditors()
         {
-            // Resize can fire during BuildLayout and ConfigureRuntimeUi, before any questions
-            // exist.
+            // Resize can fire before any questions exist.
             if (_pnlQuestions == null || _questions.Count == 0)
             {
                 return;
