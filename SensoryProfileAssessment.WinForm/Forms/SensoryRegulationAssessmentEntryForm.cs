@@ -19,7 +19,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
     /// </summary>
     public class SensoryRegulationAssessmentEntryForm : Form
     {
-        private readonly SensoryProfileAssessment.Model.Entities.EvaluationRecord _evaluation;
+        private readonly EvaluationRecord _evaluation;
         private GroupBox _grpBasic;
         private GroupBox _grpQuestions;
         private GroupBox _grpResult;
@@ -61,7 +61,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
             new ScoreOption { Value = 5, Text = "5 分 - 几乎总是" }
         };
 
-        public SensoryRegulationAssessmentEntryForm(SensoryProfileAssessment.Model.Entities.EvaluationRecord evaluation)
+        public SensoryRegulationAssessmentEntryForm(EvaluationRecord evaluation)
         {
             // Every later step reads EvalId, ChildName and EvalTime from this record, so a null is
             // rejected before any UI is built.
