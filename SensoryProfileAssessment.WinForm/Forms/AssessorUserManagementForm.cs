@@ -300,8 +300,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
                 return;
             }
 
-            DialogResult dialog = MessageBox.Show("确认删除该人员吗？", "确认", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-            if (dialog != DialogResult.Yes)
+            if (MessageBox.Show("确认删除该人员吗？", "确认", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {
                 return;
             }

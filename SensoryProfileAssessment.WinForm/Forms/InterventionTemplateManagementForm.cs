@@ -198,8 +198,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
             var assessmentTypes = UiTextMapper.GetAssessmentTypeOptions()
                 .Where(o => !string.IsNullOrWhiteSpace(o.Value))
                 .ToList();
-            // Gives the combo its own copy of the list as its DataSource.
-            _cboFilterAssessment.DataSource = assessmentTypes.ToList();
+            _cboFilterAssessment.DataSource = assessmentTypes;
             _cboFilterAssessment.DisplayMember = nameof(EnumOption<string>.Text);
             _cboFilterAssessment.ValueMember = nameof(EnumOption<string>.Value);
             // The change handler is attached after this default is set, so this initial selection

@@ -117,8 +117,7 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
         private void LoadData()
         {
-            var list = _service.GetAll(AppSession.CurrentUser);
-            _grid.DataSource = list;
+            _grid.DataSource = _service.GetAll(AppSession.CurrentUser);
         }
 
         private void Save()
