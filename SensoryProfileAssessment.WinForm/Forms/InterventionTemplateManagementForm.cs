@@ -193,13 +193,12 @@ namespace SensoryProfileAssessment.WinForm.Forms
 
         private void LoadOptions()
         {
-            // Options with a blank Value are dropped, which likely removes an "all" entry. Save
+            // Options with a blank Value are dropped, which removes the "全部" (all) entry. Save
             // refuses a blank assessment type, so the filter must always hold a concrete type.
             var assessmentTypes = UiTextMapper.GetAssessmentTypeOptions()
                 .Where(o => !string.IsNullOrWhiteSpace(o.Value))
                 .ToList();
-            // Gives the combo its own copy of the list as its DataSource.
-            _cboFilterAssessment.DataSource = assessmentTypes.ToList();
+            _cboFilterAssessment.DataSource = assessmentTypes;
             _cboFilterAssessment.DisplayMember = nameof(EnumOption<string>.Text);
             _cboFilterAssessment.ValueMember = nameof(EnumOption<string>.Value);
             // The change handler is attached after this default is set, so this initial selection
