@@ -941,14 +941,14 @@ namespace SensoryProfileAssessment.BLL.Services
             }
         }
 
-        private static int CalculateBRSScore(PostureAssessmentAnswerItem answer, int ageYears, string eoCcIndicator, List<string> compensationTags)
+        private static int CalculateBRSScore(PostureAssessmentAnswerItem answer, int ageYears, string dimensionCode, List<string> compensationTags)
         {
             if (answer == null || !answer.DurationSeconds.HasValue)
             {
                 return 5;
             }
 
-            int score = MapTimedScore(eoCcIndicator, answer.DurationSeconds.Value, ageYears);
+            int score = MapTimedScore(dimensionCode, answer.DurationSeconds.Value, ageYears);
             int aTagCount = ((answer.BR_A_BreathHolding == true) ? 1 : 0)
                 + ((answer.BR_A_KneeHyperextension == true) ? 1 : 0)
                 + ((answer.BR_A_PelvisTilt == true) ? 1 : 0);
@@ -959,17 +959,17 @@ namespace SensoryProfileAssessment.BLL.Services
 
             if (bTagCount == 1 && aTagCount == 0 && cTagCount == 0)
             {
-                compensationTags.Add(eoCcIndicator + "轻度代偿（B类）");
+                compensationTags.Add(dimensionCode + "轻度代偿（B类）");
             }
             else if (aTagCount == 1 || (bTagCount >= 2 && aTagCount == 0))
             {
                 score = Math.Min(5, score + 1);
-                compensationTags.Add(eoCcIndicator + "中度代偿");
+                compensationTags.Add(dimensionCode + "中度代偿");
             }
             else if (aTagCount >= 2)
             {
                 score = Math.Min(5, score + 2);
-                compensationTags.Add(eoCcIndicator + "重度代偿（A类）");
+                compensationTags.Add(dimensionCode + "重度代偿（A类）");
             }
 
             return score;
