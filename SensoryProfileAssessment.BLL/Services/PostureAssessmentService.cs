@@ -1640,7 +1640,7 @@ namespace SensoryProfileAssessment.BLL.Services
                     : "功能影响：当前姿势控制总体稳定，建议持续维持活动支持并定期观察。");
             drawParagraph(interpretation, true);
             drawSectionTitle("干预建议");
-            drawParagraph(IndentReportParagraphs(IndentEachParagraph(result.InterventionAdvice ?? string.Empty)), false);
+            drawParagraph(IndentReportParagraphs(NormalizeLineBreaks(result.InterventionAdvice ?? string.Empty)), false);
             if (!string.IsNullOrWhiteSpace(result.CompensationFlags))
             {
                 drawSectionTitle("风险提示");
@@ -1693,7 +1693,7 @@ namespace SensoryProfileAssessment.BLL.Services
             return string.Format("{0}（{1}）", score.Value, string.IsNullOrWhiteSpace(level) ? "-" : level);
         }
 
-        private static string IndentEachParagraph(string text)
+        private static string NormalizeLineBreaks(string text)
         {
             if (string.IsNullOrWhiteSpace(text))
             {
