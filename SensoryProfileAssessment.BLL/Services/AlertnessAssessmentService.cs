@@ -1753,7 +1753,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 return "未署名";
             }
 
-            var csvName = string.IsNullOrWhiteSpace(evaluation.AssessorUserName)
+            var userName = string.IsNullOrWhiteSpace(evaluation.AssessorUserName)
                 ? string.Empty
                 : evaluation.AssessorUserName.Trim();
 
@@ -1770,9 +1770,9 @@ namespace SensoryProfileAssessment.BLL.Services
                 }
             }
 
-            if (!string.IsNullOrWhiteSpace(csvName))
+            if (!string.IsNullOrWhiteSpace(userName))
             {
-                return csvName;
+                return userName;
             }
 
             return "未署名";

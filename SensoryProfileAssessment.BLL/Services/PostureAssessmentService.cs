@@ -1480,7 +1480,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 return "未署名";
             }
 
-            string assessorFromManager = string.IsNullOrWhiteSpace(evaluation.AssessorUserName)
+            string userName = string.IsNullOrWhiteSpace(evaluation.AssessorUserName)
                 ? string.Empty
                 : evaluation.AssessorUserName.Trim();
 
@@ -1496,9 +1496,9 @@ namespace SensoryProfileAssessment.BLL.Services
                 }
             }
 
-            if (!string.IsNullOrWhiteSpace(assessorFromManager))
+            if (!string.IsNullOrWhiteSpace(userName))
             {
-                return assessorFromManager;
+                return userName;
             }
 
             return "未署名";
