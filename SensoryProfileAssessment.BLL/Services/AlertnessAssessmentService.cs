@@ -1522,10 +1522,10 @@ namespace SensoryProfileAssessment.BLL.Services
                 }
 
                 // Center each cell content vertically for a cleaner printed table.
-                drawCellLines(graphics, rowFont, col1Lines, x1 + cellPadding, cursorY, col1Width - cellPadding * 2, rowHeight, rowLineHeight);
-                drawCellLines(graphics, rowFont, col2Lines, x2 + cellPadding, cursorY, col2Width - cellPadding * 2, rowHeight, rowLineHeight);
-                drawCellLines(graphics, rowFont, col3Lines, x3 + cellPadding, cursorY, col3Width - cellPadding * 2, rowHeight, rowLineHeight);
-                drawCellLines(graphics, rowFont, col4Lines, x4 + cellPadding, cursorY, col4Width - cellPadding * 2, rowHeight, rowLineHeight);
+                DrawCellLines(graphics, rowFont, col1Lines, x1 + cellPadding, cursorY, col1Width - cellPadding * 2, rowHeight, rowLineHeight);
+                DrawCellLines(graphics, rowFont, col2Lines, x2 + cellPadding, cursorY, col2Width - cellPadding * 2, rowHeight, rowLineHeight);
+                DrawCellLines(graphics, rowFont, col3Lines, x3 + cellPadding, cursorY, col3Width - cellPadding * 2, rowHeight, rowLineHeight);
+                DrawCellLines(graphics, rowFont, col4Lines, x4 + cellPadding, cursorY, col4Width - cellPadding * 2, rowHeight, rowLineHeight);
 
                 var borderPen = XPens.LightGray;
                 graphics.DrawRectangle(borderPen, left, cursorY, x5 - left, rowHeight);
@@ -1788,7 +1788,7 @@ namespace SensoryProfileAssessment.BLL.Services
             return "\u3000\u3000" + text;
         }
 
-        private static void drawCellLines(XGraphics graphics, XFont font, List<string> lines, double left, double top, double width, double height, double lineHeight)
+        private static void DrawCellLines(XGraphics graphics, XFont font, List<string> lines, double left, double top, double width, double height, double lineHeight)
         {
             var safeLines = lines ?? new List<string> { string.Empty };
             double blockHeight = safeLines.Count * lineHeight;
