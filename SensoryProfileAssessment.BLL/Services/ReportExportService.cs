@@ -79,12 +79,12 @@ namespace SensoryProfileAssessment.BLL.Services
             XGraphics graphics = null;
             var pageNumber = 0;
             double contentWidth = 515;
-            double _contentTop = 50;
-            double currentY = _contentTop;
+            double contentTop = 50;
+            double currentY = contentTop;
 
             // 创建第一页
             CreateNewPage(document, ref page, ref graphics, ref pageNumber, organizationName);
-            currentY = _contentTop;
+            currentY = contentTop;
 
             // 绘制标题
             currentY = RenderTitle(graphics, builder.GetReportTitle(), currentY, contentWidth);
