@@ -116,7 +116,6 @@ namespace SensoryProfileAssessment.BLL.Services
         private double RenderTitle(XGraphics graphics, string title, double currentY, double contentWidth)
         {
             var titleFont = PdfReportHelper.CreateFont(18, XFontStyle.Bold);
-            var accentColor = PdfReportHelper.StandardColors.Accent;
             graphics.DrawString(title, titleFont, PdfReportHelper.StandardColors.Black,
                 new XRect(40, currentY, contentWidth, 40), XStringFormats.TopCenter);
             currentY += 44;
