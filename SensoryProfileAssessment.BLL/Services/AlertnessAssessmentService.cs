@@ -1332,7 +1332,6 @@ namespace SensoryProfileAssessment.BLL.Services
 
         private static List<string> BuildObservationSections(AlertnessAssessmentResult result)
         {
-            AlertnessCalibrationRule calibration = ResolveCalibrationRule(null, result);
             var rankedScores = new List<Tuple<string, string, int>>
             {
                 new Tuple<string, string, int>("A", "感觉寻求", result == null ? 0 : result.ScoreA),

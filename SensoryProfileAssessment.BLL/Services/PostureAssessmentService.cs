@@ -1392,8 +1392,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 endIndex = text.Length;
             }
 
-            string segment = text.Substring(startIndex, endIndex - startIndex).Trim('\r', '\n');
-            return segment;
+            return text.Substring(startIndex, endIndex - startIndex).Trim('\r', '\n');
         }
 
         private static string GetRequirementDocText()

@@ -413,7 +413,6 @@ namespace SensoryProfileAssessment.BLL.Services
             var overallLevel = ResolveOverallLevel(levelTs, levelVs, levelPs);
 
             var highRiskFlags = BuildHighRiskFlags(t1, v3, p1);
-            string visualCompensationFlags = null;
             var sddsFlag = IsAbnormal(scoreTs, calibration) && IsAbnormal(scorePs, calibration);
             var arousalInterferenceFlag = HasArousalInterference(eval == null ? null : eval.Remark);
             var warningText = BuildWarningText(highRiskFlags, sddsFlag);
@@ -449,7 +448,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 ThresholdBasis = BuildThresholdBasis(calibration),
                 OverallLevel = overallLevel,
                 HighRiskFlags = highRiskFlags,
-                VisualCompensationFlags = visualCompensationFlags,
+                VisualCompensationFlags = null,
                 SddsFlag = sddsFlag,
                 ArousalInterferenceFlag = arousalInterferenceFlag,
                 WarningText = warningText,
@@ -1041,8 +1040,7 @@ namespace SensoryProfileAssessment.BLL.Services
 
         private static string BuildPdfConclusionText(SensoryDiscriminationAssessmentResult result)
         {
-            var conclusion = result?.Conclusion ?? string.Empty;
-            return conclusion;
+            return result?.Conclusion ?? string.Empty;
         }
 
         private static List<string> GetDimensionNamesByLevel(string levelTs, string levelVs, string levelPs, string targetLevel)
