@@ -1332,7 +1332,6 @@ namespace SensoryProfileAssessment.BLL.Services
 
         private static List<string> BuildObservationSections(AlertnessAssessmentResult result)
         {
-            AlertnessCalibrationRule calibration = ResolveCalibrationRule(null, result);
             var rankedScores = new List<Tuple<string, string, int>>
             {
                 new Tuple<string, string, int>("A", "感觉寻求", result == null ? 0 : result.ScoreA),
@@ -1522,10 +1521,10 @@ namespace SensoryProfileAssessment.BLL.Services
                 }
 
                 // Center each cell content vertically for a cleaner printed table.
-                drawCellLines(graphics, rowFont, col1Lines, x1 + cellPadding, cursorY, col1Width - cellPadding * 2, rowHeight, rowLineHeight);
-                drawCellLines(graphics, rowFont, col2Lines, x2 + cellPadding, cursorY, col2Width - cellPadding * 2, rowHeight, rowLineHeight);
-                drawCellLines(graphics, rowFont, col3Lines, x3 + cellPadding, cursorY, col3Width - cellPadding * 2, rowHeight, rowLineHeight);
-                drawCellLines(graphics, rowFont, col4Lines, x4 + cellPadding, cursorY, col4Width - cellPadding * 2, rowHeight, rowLineHeight);
+                DrawCellLines(graphics, rowFont, col1Lines, x1 + cellPadding, cursorY, col1Width - cellPadding * 2, rowHeight, rowLineHeight);
+                DrawCellLines(graphics, rowFont, col2Lines, x2 + cellPadding, cursorY, col2Width - cellPadding * 2, rowHeight, rowLineHeight);
+                DrawCellLines(graphics, rowFont, col3Lines, x3 + cellPadding, cursorY, col3Width - cellPadding * 2, rowHeight, rowLineHeight);
+                DrawCellLines(graphics, rowFont, col4Lines, x4 + cellPadding, cursorY, col4Width - cellPadding * 2, rowHeight, rowLineHeight);
 
                 var borderPen = XPens.LightGray;
                 graphics.DrawRectangle(borderPen, left, cursorY, x5 - left, rowHeight);
@@ -1753,7 +1752,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 return "未署名";
             }
 
-            var csvName = string.IsNullOrWhiteSpace(evaluation.AssessorUserName)
+            var userName = string.IsNullOrWhiteSpace(evaluation.AssessorUserName)
                 ? string.Empty
                 : evaluation.AssessorUserName.Trim();
 
@@ -1770,9 +1769,9 @@ namespace SensoryProfileAssessment.BLL.Services
                 }
             }
 
-            if (!string.IsNullOrWhiteSpace(csvName))
+            if (!string.IsNullOrWhiteSpace(userName))
             {
-                return csvName;
+                return userName;
             }
 
             return "未署名";
@@ -1788,7 +1787,7 @@ namespace SensoryProfileAssessment.BLL.Services
             return "\u3000\u3000" + text;
         }
 
-        private static void drawCellLines(XGraphics graphics, XFont font, List<string> lines, double left, double top, double width, double height, double lineHeight)
+        private static void DrawCellLines(XGraphics graphics, XFont font, List<string> lines, double left, double top, double width, double height, double lineHeight)
         {
             var safeLines = lines ?? new List<string> { string.Empty };
             double blockHeight = safeLines.Count * lineHeight;

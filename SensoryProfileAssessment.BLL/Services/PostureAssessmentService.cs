@@ -941,14 +941,14 @@ namespace SensoryProfileAssessment.BLL.Services
             }
         }
 
-        private static int CalculateBRSScore(PostureAssessmentAnswerItem answer, int ageYears, string eoCcIndicator, List<string> compensationTags)
+        private static int CalculateBRSScore(PostureAssessmentAnswerItem answer, int ageYears, string dimensionCode, List<string> compensationTags)
         {
             if (answer == null || !answer.DurationSeconds.HasValue)
             {
                 return 5;
             }
 
-            int score = MapTimedScore(eoCcIndicator, answer.DurationSeconds.Value, ageYears);
+            int score = MapTimedScore(dimensionCode, answer.DurationSeconds.Value, ageYears);
             int aTagCount = ((answer.BR_A_BreathHolding == true) ? 1 : 0)
                 + ((answer.BR_A_KneeHyperextension == true) ? 1 : 0)
                 + ((answer.BR_A_PelvisTilt == true) ? 1 : 0);
@@ -959,17 +959,17 @@ namespace SensoryProfileAssessment.BLL.Services
 
             if (bTagCount == 1 && aTagCount == 0 && cTagCount == 0)
             {
-                compensationTags.Add(eoCcIndicator + "轻度代偿（B类）");
+                compensationTags.Add(dimensionCode + "轻度代偿（B类）");
             }
             else if (aTagCount == 1 || (bTagCount >= 2 && aTagCount == 0))
             {
                 score = Math.Min(5, score + 1);
-                compensationTags.Add(eoCcIndicator + "中度代偿");
+                compensationTags.Add(dimensionCode + "中度代偿");
             }
             else if (aTagCount >= 2)
             {
                 score = Math.Min(5, score + 2);
-                compensationTags.Add(eoCcIndicator + "重度代偿（A类）");
+                compensationTags.Add(dimensionCode + "重度代偿（A类）");
             }
 
             return score;
@@ -1392,8 +1392,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 endIndex = text.Length;
             }
 
-            string segment = text.Substring(startIndex, endIndex - startIndex).Trim('\r', '\n');
-            return segment;
+            return text.Substring(startIndex, endIndex - startIndex).Trim('\r', '\n');
         }
 
         private static string GetRequirementDocText()
@@ -1480,7 +1479,7 @@ namespace SensoryProfileAssessment.BLL.Services
                 return "未署名";
             }
 
-            string assessorFromManager = string.IsNullOrWhiteSpace(evaluation.AssessorUserName)
+            string userName = string.IsNullOrWhiteSpace(evaluation.AssessorUserName)
                 ? string.Empty
                 : evaluation.AssessorUserName.Trim();
 
@@ -1496,9 +1495,9 @@ namespace SensoryProfileAssessment.BLL.Services
                 }
             }
 
-            if (!string.IsNullOrWhiteSpace(assessorFromManager))
+            if (!string.IsNullOrWhiteSpace(userName))
             {
-                return assessorFromManager;
+                return userName;
             }
 
             return "未署名";
@@ -1640,7 +1639,7 @@ namespace SensoryProfileAssessment.BLL.Services
                     : "功能影响：当前姿势控制总体稳定，建议持续维持活动支持并定期观察。");
             drawParagraph(interpretation, true);
             drawSectionTitle("干预建议");
-            drawParagraph(IndentReportParagraphs(IndentEachParagraph(result.InterventionAdvice ?? string.Empty)), false);
+            drawParagraph(IndentReportParagraphs(NormalizeLineBreaks(result.InterventionAdvice ?? string.Empty)), false);
             if (!string.IsNullOrWhiteSpace(result.CompensationFlags))
             {
                 drawSectionTitle("风险提示");
@@ -1693,7 +1692,7 @@ namespace SensoryProfileAssessment.BLL.Services
             return string.Format("{0}（{1}）", score.Value, string.IsNullOrWhiteSpace(level) ? "-" : level);
         }
 
-        private static string IndentEachParagraph(string text)
+        private static string NormalizeLineBreaks(string text)
         {
             if (string.IsNullOrWhiteSpace(text))
             {
