@@ -1,5 +1,4 @@
 using PdfSharp.Drawing;
-using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
 using SensoryProfileAssessment.DAL.Repositories;
@@ -1404,10 +1403,10 @@ namespace SensoryProfileAssessment.BLL.Services
             document.Info.Author = "SensoryProfileAssessment";
             document.Info.Subject = "感觉处理模式（感统）评估报告";
 
-            var titleFont = CreateFont(18, XFontStyle.Bold);
-            var sectionFont = CreateFont(11, XFontStyle.Bold);
-            var smallBoldFont = CreateBodyFont(10, XFontStyle.Bold);
-            var bodyFont = CreateBodyFont(10.5, XFontStyle.Regular);
+            var titleFont = CreateFont(18, XFontStyleEx.Bold);
+            var sectionFont = CreateFont(11, XFontStyleEx.Bold);
+            var smallBoldFont = CreateBodyFont(10, XFontStyleEx.Bold);
+            var bodyFont = CreateBodyFont(10.5, XFontStyleEx.Regular);
 
             PdfPage page = null;
             XGraphics graphics = null;
@@ -1799,7 +1798,7 @@ namespace SensoryProfileAssessment.BLL.Services
             }
         }
 
-        private static XFont CreateFont(double size, XFontStyle style)
+        private static XFont CreateFont(double size, XFontStyleEx style)
         {
             // Try encoded Unicode families first for embedded rendering stability.
             var options = new XPdfFontOptions(PdfFontEncoding.Unicode);
@@ -1839,7 +1838,7 @@ namespace SensoryProfileAssessment.BLL.Services
             throw new InvalidOperationException("未找到可用字体，请安装微软雅黑、宋体或黑体后重试。");
         }
 
-        private static XFont CreateBodyFont(double size, XFontStyle style)
+        private static XFont CreateBodyFont(double size, XFontStyleEx style)
         {
             var options = new XPdfFontOptions(PdfFontEncoding.Unicode);
             string[] families =

@@ -1,5 +1,4 @@
 using PdfSharp.Drawing;
-using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Pdf;
 using SensoryProfileAssessment.Model.Entities;
 using System;
@@ -24,9 +23,9 @@ namespace SensoryProfileAssessment.BLL.Services
             double pageHeightRef = pageWidth == 595
                 ? 842
                 : pageWidth;
-            var labelFont = PdfReportHelper.CreateFont(12, XFontStyle.Bold);
-            var bodyFont = PdfReportHelper.CreateBodyFont(10, XFontStyle.Regular);
-            var bodySmallFont = PdfReportHelper.CreateBodyFont(9, XFontStyle.Regular);
+            var labelFont = PdfReportHelper.CreateFont(12, XFontStyleEx.Bold);
+            var bodyFont = PdfReportHelper.CreateBodyFont(10, XFontStyleEx.Regular);
+            var bodySmallFont = PdfReportHelper.CreateBodyFont(9, XFontStyleEx.Regular);
 
             cursorY += 10;
 
@@ -59,7 +58,7 @@ namespace SensoryProfileAssessment.BLL.Services
             if (result.CompositeFlag)
             {
                 string warning = $"⚠ 全面性障碍复合预警：{result.WarningText}";
-                var warnPdfFont = PdfReportHelper.CreateFont(10, XFontStyle.Bold);
+                var warnPdfFont = PdfReportHelper.CreateFont(10, XFontStyleEx.Bold);
                 var warnLines = PdfReportHelper.WrapText(warning, warnPdfFont, contentWidth, graphics);
                 foreach (var wl in warnLines)
                 {

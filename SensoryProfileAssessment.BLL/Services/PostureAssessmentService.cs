@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using PdfSharp.Drawing;
-using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
 using SensoryProfileAssessment.DAL.Repositories;
@@ -1523,9 +1522,9 @@ namespace SensoryProfileAssessment.BLL.Services
             double cursorY = 0;
             int pageNo = 0;
 
-            XFont titleFont = CreateFont(18, XFontStyle.Bold);
-            XFont headerFont = CreateFont(12, XFontStyle.Bold);
-            XFont bodyFont = CreateBodyFont(10.5, XFontStyle.Regular);
+            XFont titleFont = CreateFont(18, XFontStyleEx.Bold);
+            XFont headerFont = CreateFont(12, XFontStyleEx.Bold);
+            XFont bodyFont = CreateBodyFont(10.5, XFontStyleEx.Regular);
 
             Action drawFooter = () =>
             {
@@ -1767,7 +1766,7 @@ namespace SensoryProfileAssessment.BLL.Services
             return lines;
         }
 
-        private static XFont CreateFont(double size, XFontStyle style)
+        private static XFont CreateFont(double size, XFontStyleEx style)
         {
             XPdfFontOptions options = new XPdfFontOptions(PdfSharp.Pdf.PdfFontEncoding.Unicode);
             string[] preferredFonts =
@@ -1794,7 +1793,7 @@ namespace SensoryProfileAssessment.BLL.Services
             throw new InvalidOperationException("未找到可用字体，请安装微软雅黑、宋体或黑体后重试。");
         }
 
-        private static XFont CreateBodyFont(double size, XFontStyle style)
+        private static XFont CreateBodyFont(double size, XFontStyleEx style)
         {
             XPdfFontOptions options = new XPdfFontOptions(PdfSharp.Pdf.PdfFontEncoding.Unicode);
             string[] preferredFonts =

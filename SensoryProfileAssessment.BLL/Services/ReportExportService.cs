@@ -1,6 +1,5 @@
 using System;
 using PdfSharp.Drawing;
-using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Pdf;
 using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.DAL.Repositories;
@@ -115,7 +114,7 @@ namespace SensoryProfileAssessment.BLL.Services
         /// </summary>
         private double RenderTitle(XGraphics graphics, string title, double currentY, double contentWidth)
         {
-            var titleFont = PdfReportHelper.CreateFont(18, XFontStyle.Bold);
+            var titleFont = PdfReportHelper.CreateFont(18, XFontStyleEx.Bold);
             graphics.DrawString(title, titleFont, PdfReportHelper.StandardColors.Black,
                 new XRect(40, currentY, contentWidth, 40), XStringFormats.TopCenter);
             currentY += 44;

@@ -6,7 +6,6 @@ using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.Model.Enums;
 using SensoryProfileAssessment.DAL.Repositories;
 using PdfSharp.Drawing;
-using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
 
@@ -765,9 +764,9 @@ namespace SensoryProfileAssessment.BLL.Services
             var cursorY = 0d;
             var pageNo = 0;
 
-            var titleFont = CreateFont(18, XFontStyle.Bold);
-            var headerFont = CreateFont(12, XFontStyle.Bold);
-            var bodyFont = CreateBodyFont(10.5, XFontStyle.Regular);
+            var titleFont = CreateFont(18, XFontStyleEx.Bold);
+            var headerFont = CreateFont(12, XFontStyleEx.Bold);
+            var bodyFont = CreateBodyFont(10.5, XFontStyleEx.Regular);
 
             Action drawFooter = () =>
             {
@@ -1102,7 +1101,7 @@ namespace SensoryProfileAssessment.BLL.Services
             return lines;
         }
 
-        private static XFont CreateFont(double size, XFontStyle style)
+        private static XFont CreateFont(double size, XFontStyleEx style)
         {
             var options = new XPdfFontOptions(PdfFontEncoding.Unicode);
             var candidates = new[] { "Microsoft YaHei", "SimSun", "SimHei", "Arial Unicode MS", "Arial" };
@@ -1121,7 +1120,7 @@ namespace SensoryProfileAssessment.BLL.Services
             throw new InvalidOperationException("未找到可用字体，请安装微软雅黑、宋体或黑体后重试。");
         }
 
-        private static XFont CreateBodyFont(double size, XFontStyle style)
+        private static XFont CreateBodyFont(double size, XFontStyleEx style)
         {
             var options = new XPdfFontOptions(PdfFontEncoding.Unicode);
             var candidates = new[] { "FangSong", "仿宋", "STFangsong", "SimSun", "Microsoft YaHei", "Arial Unicode MS", "Arial" };

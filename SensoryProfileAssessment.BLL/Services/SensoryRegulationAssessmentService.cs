@@ -2,7 +2,6 @@ using SensoryProfileAssessment.DAL.Repositories;
 using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.Model.Enums;
 using PdfSharp.Drawing;
-using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
 using System;
@@ -1101,9 +1100,9 @@ namespace SensoryProfileAssessment.BLL.Services
             double pageWidth = 0;
             double pageHeight = 0;
             double cursorY = 0;
-            var titleFont = CreateFont(18, XFontStyle.Bold);
-            var headerFont = CreateFont(12, XFontStyle.Bold);
-            var bodyFont = CreateBodyFont(10.5, XFontStyle.Regular);
+            var titleFont = CreateFont(18, XFontStyleEx.Bold);
+            var headerFont = CreateFont(12, XFontStyleEx.Bold);
+            var bodyFont = CreateBodyFont(10.5, XFontStyleEx.Regular);
             var pageNo = 0;
 
             Action drawFooter = () =>
@@ -1271,7 +1270,7 @@ namespace SensoryProfileAssessment.BLL.Services
             return lines;
         }
 
-        private static XFont CreateFont(double size, XFontStyle style)
+        private static XFont CreateFont(double size, XFontStyleEx style)
         {
             var unicodeOptions = new XPdfFontOptions(PdfFontEncoding.Unicode);
             var candidates = new[] { "Microsoft YaHei", "SimSun", "SimHei", "Arial Unicode MS", "Arial" };
@@ -1300,7 +1299,7 @@ namespace SensoryProfileAssessment.BLL.Services
             throw new InvalidOperationException("未找到可用字体，请安装微软雅黑、宋体或黑体后重试。");
         }
 
-        private static XFont CreateBodyFont(double size, XFontStyle style)
+        private static XFont CreateBodyFont(double size, XFontStyleEx style)
         {
             var unicodeOptions = new XPdfFontOptions(PdfFontEncoding.Unicode);
             var candidates = new[] { "FangSong", "仿宋", "STFangsong", "SimSun", "Microsoft YaHei", "Arial Unicode MS", "Arial" };
