@@ -260,7 +260,9 @@ namespace SensoryProfileAssessment.WinForm.Forms
                 OrgId = resolvedOrgId,
                 RealName = _txtName.Text.Trim(),
                 Mobile = _txtMobile.Text.Trim(),
-                RoleCode = (UserRole)_cboRole.SelectedValue,
+                // Null when the clicked row's role is not in the list (an organization
+                // administrator's own row); the unset role then makes the service refuse the edit.
+                RoleCode = _cboRole.SelectedValue is UserRole ? (UserRole)_cboRole.SelectedValue : default(UserRole),
                 Status = (RecordStatus)_cboStatus.SelectedValue,
                 CanCreateEval = _chkCreate.Checked,
                 CanEditEval = _chkEdit.Checked,

@@ -1,8 +1,12 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using SensoryProfileAssessment.BLL.Services;
 using SensoryProfileAssessment.Model.Entities;
 using SensoryProfileAssessment.Model.Enums;
+using SensoryProfileAssessment.WinForm.Forms;
+using SensoryProfileAssessment.WinForm.Session;
 using Xunit;
 
 namespace SensoryProfileAssessment.Tests
@@ -82,6 +86,18 @@ namespace SensoryProfileAssessment.Tests
             foreign.OrgId = orgId;
             Assert.False(service.Update(orgAdmin, foreign).Success);
             Assert.Equal(other.OrgId, service.GetList(admin).Single(u => u.UserId == other.UserId).OrgId);
+
+            // An org admin who clicks his own row and presses 保存 gets the service's refusal.
+            AppSession.CurrentUser = orgAdmin;
+            using (var form = new AssessorUserManagementForm())
+            {
+                form.Show();
+                var controls = TestData.AllControls(form).ToList();
+                var grid = controls.OfType<DataGridView>().Single();
+                int row = grid.Rows.Cast<DataGridViewRow>().Single(r => ((AssessorUser)r.DataBoundItem).UserId == orgAdmin.UserId).Index;
+                typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, row) });
+                Assert.Equal(new[] { "错误" }, TestData.ClosingMessageBoxes(form, controls.OfType<Button>().Single(b => b.Text == "保存").PerformClick));
+            }
 
             Assert.True(service.ResetPassword(admin, assessor.UserId, "NewPass#2026").Success);
             Assert.False(new AuthService().Login(assessor.Mobile, TestData.Password).Success);

@@ -202,7 +202,7 @@ namespace SensoryProfileAssessment.Tests
             using (var form = new InterventionTemplateManagementForm())
             {
                 form.Show();
-                var controls = AllControls(form).ToList();
+                var controls = TestData.AllControls(form).ToList();
                 var grid = controls.OfType<DataGridView>().Single();
                 int row = grid.Rows.Cast<DataGridViewRow>().Single(r => ((InterventionTemplate)r.DataBoundItem).TemplateId == clicked.Data).Index;
                 typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, row) });
@@ -226,7 +226,7 @@ namespace SensoryProfileAssessment.Tests
             using (var form = new PostureTemplateManagementForm())
             {
                 form.Show();
-                var controls = AllControls(form).ToList();
+                var controls = TestData.AllControls(form).ToList();
                 controls.OfType<ComboBox>().Single().SelectedItem = version;
                 var tabs = controls.OfType<TabControl>().Single();
                 tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "俯卧位伸展");
@@ -239,16 +239,6 @@ namespace SensoryProfileAssessment.Tests
 
                 var stored = service.GetTimedRules(admin, version).Data.Single(r => r.DimensionCode == rule.DimensionCode && r.AgeGroup == rule.AgeGroup && r.ScoreValue == rule.ScoreValue);
                 Assert.Equal("s", stored.ThresholdUnit);
-            }
-        }
-
-        private static IEnumerable<Control> AllControls(Control parent)
-        {
-            foreach (Control child in parent.Controls)
-            {
-                yield return child;
-                foreach (Control grandChild in AllControls(child))
-                    yield return grandChild;
             }
         }
     }

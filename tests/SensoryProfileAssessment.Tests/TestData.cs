@@ -107,6 +107,17 @@ namespace SensoryProfileAssessment.Tests
             return captions;
         }
 
+        /// <summary>Every control inside the parent, at any depth.</summary>
+        public static System.Collections.Generic.IEnumerable<Control> AllControls(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (Control grandChild in AllControls(child))
+                    yield return grandChild;
+            }
+        }
+
         /// <summary>The text of a PDF file, by poppler's pdftotext.</summary>
         public static string PdfText(string pdfPath)
         {
